@@ -1,0 +1,38 @@
+using System;
+using System.Security.Principal;
+using System.Threading;
+
+namespace BelreTo
+{
+    internal sealed class AppInstanceGuard : IDisposable
+    {
+        private readonly Mutex _mutex;
+        private bool _owned;
+
+        public bool Acquired { get; private set; }
+
+        public AppInstanceGuard() : this("Global\\BelreTo.App." + WindowsIdentity.GetCurrent().User.Value, true) { }
+        internal AppInstanceGuard(string name, bool checkLegacy)
+        {
+            _mutex = new Mutex(false, name);
+            try { _owned = _mutex.WaitOne(0); }
+            catch (AbandonedMutexException) { _owned = true; }
+            if (!_owned) return;
+            if (checkLegacy)
+            {
+                using (var current = System.Diagnostics.Process.GetCurrentProcess())
+                    foreach (var other in System.Diagnostics.Process.GetProcessesByName("SELVILOR External Map"))
+                        using (other)
+                            try { if (other.Id != current.Id && other.SessionId == current.SessionId) return; }
+                            catch (InvalidOperationException) { }
+            }
+            Acquired = true;
+        }
+
+        public void Dispose()
+        {
+            if (_owned) { _mutex.ReleaseMutex(); _owned = false; }
+            _mutex.Dispose();
+        }
+    }
+}

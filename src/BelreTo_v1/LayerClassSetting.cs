@@ -1,0 +1,8 @@
+namespace BelreTo
+{
+    public sealed class LayerClassSetting
+    {
+        public string LayerId;
+        public string EnabledValues;
+    }
+}
