@@ -11,7 +11,12 @@ namespace BelreTo
 
         public bool Acquired { get; private set; }
 
-        public AppInstanceGuard() : this("Global\\BelreTo.App." + WindowsIdentity.GetCurrent().User.Value, true) { }
+        public AppInstanceGuard() : this("Global\\BelreTo.App." + CurrentUserId(), true) { }
+        private static string CurrentUserId()
+        {
+            try { return WindowsIdentity.GetCurrent().User.Value; }
+            catch (NotImplementedException) { return Environment.UserName; }
+        }
         internal AppInstanceGuard(string name, bool checkLegacy)
         {
             _mutex = new Mutex(false, name);

@@ -153,7 +153,10 @@ namespace BelreTo
                 !_state.IsStale && _state.Snapshot != null;
             _localHud.UpdateData(eligible ? _state.Snapshot.LocalVehicleHud : null, VehicleHudUnit);
             _localHud.LayoutInViewport(ClientSize);
-            if (IsHandleCreated) RefreshHudCursor(WindowFromPoint(Cursor.Position), PointToClient(Cursor.Position));
+            if (IsHandleCreated)
+                try { RefreshHudCursor(WindowFromPoint(Cursor.Position), PointToClient(Cursor.Position)); }
+                catch (DllNotFoundException) { }
+                catch (EntryPointNotFoundException) { }
         }
         internal void RefreshHudCursor(IntPtr windowUnderPointer, Point point)
         {
@@ -256,7 +259,7 @@ namespace BelreTo
             Invalidate();
         }
 
-        public void ChangeZoom(double factor, Point? anchor)
+        public void ChangeZoom(double factor, Point? anchor = null)
         {
             if (_mapImage == null) return;
 

@@ -126,9 +126,13 @@ namespace BelreTo
         {
             if (_hiding || _disposing || !_owner.IsHandleCreated) return;
             const int both = 0x100000 | 0x200000;
-            if ((GetWindowLong(_owner.Handle, -16) & both) == 0) return;
+            try { if ((GetWindowLong(_owner.Handle, -16) & both) == 0) return; }
+            catch (DllNotFoundException) { return; }
+            catch (EntryPointNotFoundException) { return; }
             _hiding = true;
             try { ShowScrollBar(_owner.Handle, 3, false); }
+            catch (DllNotFoundException) { }
+            catch (EntryPointNotFoundException) { }
             finally { _hiding = false; }
         }
 
