@@ -191,7 +191,7 @@ namespace BelreTo
             hubGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180));
             hubGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             hubGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 122));
-            Label hubHeader = SectionTitle("Greenfield Hub");
+            Label hubHeader = SectionTitle("WelriNex Hub");
             hubGrid.Controls.Add(hubHeader, 0, 0);
             hubGrid.SetColumnSpan(hubHeader, 2);
             _hubStatus = new WfStatusChip
@@ -516,7 +516,7 @@ namespace BelreTo
                             UpdateLiveButtons();
                             _liveStatus.Active = false;
                             _liveStatus.Text = UiText.Get("unreachable");
-                            if (showError) WfMessageBox.Show(UiText.Get("liveManageError") + task.Exception.GetBaseException().Message, "Greenfield Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            if (showError) WfMessageBox.Show(UiText.Get("liveManageError") + task.Exception.GetBaseException().Message, "WelriNex Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                         else UpdateLiveState(task.Result);
                     }));
@@ -547,7 +547,7 @@ namespace BelreTo
         private void RevokeLiveLink()
         {
             if (_liveState == null || !_liveState.Active) return;
-            if (WfMessageBox.Show(UiText.Get("revokeLiveConfirm"), "Greenfield Hub", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            if (WfMessageBox.Show(UiText.Get("revokeLiveConfirm"), "WelriNex Hub", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             RunLiveLink(() => _client.RevokeLiveLink(), true);
         }
 
@@ -556,7 +556,7 @@ namespace BelreTo
             SaveExternalPlayerName();
             if (_config.HasHubCredential && !_client.CredentialRejected)
             {
-                _config.HubBaseUrl = "https://www.greenfield-hub.example";
+                _config.HubBaseUrl = HubSourceClient.ReleaseHubBaseUrl;
                 _config.HubEnabled = true;
                 _config.Save();
                 _client.Start();
@@ -569,12 +569,12 @@ namespace BelreTo
 
         private void Pair()
         {
-            string baseUrl = "https://www.greenfield-hub.example";
+            string baseUrl = HubSourceClient.ReleaseHubBaseUrl;
             string code = _code.Text.Trim();
             string name = _name.Text.Trim();
             if (code.Length < 8 || name.Length < 1)
             {
-                WfMessageBox.Show(UiText.Get("pairingRequired"), "Greenfield Hub", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                WfMessageBox.Show(UiText.Get("pairingRequired"), "WelriNex Hub", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             bool previousEnabled = _config.HubEnabled;
@@ -609,20 +609,20 @@ namespace BelreTo
                 ResetScroll();
                 UpdateState(_client.Status);
                 RefreshLiveLink();
-                WfMessageBox.Show(UiText.Get("pairingSuccess"), "Greenfield Hub", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                WfMessageBox.Show(UiText.Get("pairingSuccess"), "WelriNex Hub", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (CryptographicException)
             {
                 RestoreHubConfiguration(previousEnabled, previousBaseUrl, previousServerId, previousSourceId, previousName, previousKind, previousCredential);
-                WfMessageBox.Show(UiText.Get("pairingSaveError"), "Greenfield Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                WfMessageBox.Show(UiText.Get("pairingSaveError"), "WelriNex Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             catch (HubPairException ex)
             {
-                WfMessageBox.Show(PairErrorMessage(ex), "Greenfield Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                WfMessageBox.Show(PairErrorMessage(ex), "WelriNex Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             catch (Exception ex)
             {
-                WfMessageBox.Show(UiText.Get("pairingFailedDetail") + ex.Message, "Greenfield Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                WfMessageBox.Show(UiText.Get("pairingFailedDetail") + ex.Message, "WelriNex Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -634,7 +634,7 @@ namespace BelreTo
         private void Disconnect()
         {
             string liveNotice = (_liveState != null && _liveState.Active) ? UiText.Get("removeLiveWarning") : "";
-            if (WfMessageBox.Show(UiText.Get("removePairingConfirm") + liveNotice, "Greenfield Hub", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            if (WfMessageBox.Show(UiText.Get("removePairingConfirm") + liveNotice, "WelriNex Hub", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             try
             {
                 UseWaitCursor = true;
@@ -645,7 +645,7 @@ namespace BelreTo
             }
             catch (Exception ex)
             {
-                WfMessageBox.Show(UiText.Get("disconnectError") + ex.Message, "Greenfield Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                WfMessageBox.Show(UiText.Get("disconnectError") + ex.Message, "WelriNex Hub", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -751,7 +751,7 @@ namespace BelreTo
         internal static string PairErrorMessage(HubPairException error)
         {
             if (error == null) return UiText.Get("pairingFailed");
-            if (error.Kind == HubPairFailureKind.NetworkOrSecurity)
+            if (error.Kind == HubPairFailureKind.Network)
             {
                 return UiText.Get("hubUnavailable") + (string.IsNullOrEmpty(error.TechnicalDetail) ? "" : "\r\n\r\n" + error.TechnicalDetail);
             }

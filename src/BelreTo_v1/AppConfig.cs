@@ -107,7 +107,7 @@ namespace BelreTo
             HostMode = "Desktop";
             LanBindAddress = "auto";
             HubEnabled = false;
-            HubBaseUrl = "https://www.farmhub.example";
+            HubBaseUrl = HubSourceClient.ReleaseHubBaseUrl;
             HubServerId = HubSourceId = HubServerName = HubSourceKind = HubSourceCredentialProtected = "";
             HubExternalPlayerName = "";
             _loadedHubBinding = HubBindingStamp();
@@ -205,7 +205,7 @@ namespace BelreTo
             if (string.IsNullOrWhiteSpace(LanViewerToken) || LanViewerToken.Length < 24) LanViewerToken = CreateToken();
             if (HostMode != "Desktop" && HostMode != "DediHost") HostMode = "Desktop";
             if (string.IsNullOrWhiteSpace(LanBindAddress)) LanBindAddress = "auto";
-            HubBaseUrl = "https://www.farmhub.example";
+            HubBaseUrl = HubSourceClient.ReleaseHubBaseUrl;
             if (HubServerId == null) HubServerId = ""; if (HubSourceId == null) HubSourceId = ""; if (HubServerName == null) HubServerName = "";
             if (HubSourceKind != "dedi" && HubSourceKind != "app") HubSourceKind = "app";
             if (HubSourceCredentialProtected == null) HubSourceCredentialProtected = ""; if (HubExternalPlayerName == null) HubExternalPlayerName = "";

@@ -21,7 +21,7 @@ namespace BelreTo
 {
     internal sealed class HubSourceClient : IDisposable
     {
-        internal const string ReleaseHubBaseUrl = "https://telemetry-hub.example";
+        internal static readonly string ReleaseHubBaseUrl = String.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("WELRINEX_HUB_URL")) ? "https://telemetry-hub.example" : Environment.GetEnvironmentVariable("WELRINEX_HUB_URL").Trim();
         internal const string ClientVersion = "0.9.30-beta";
         internal const int ProtocolVersion = 1;
         private readonly AppConfig _config;
@@ -696,7 +696,7 @@ namespace BelreTo
                         Send(socket, StateEnvelope("state.snapshot", first, NextSourceSequence(first.SessionId), true), connectionCancel.Token);
                         SetStatus("Online"); AppLog.Write("SELVILOR-Hub-Liveverbindung online · sessionId: " + SafeIdentifier(first.SessionId));
                         long sent = first.InputSequence;
-                        string lastFeatures = first.Features;
+                        string lastFeatures = first.Features, lastCatalog = first.LayerCatalog;
                         var delivery = Stopwatch.StartNew();
                         while (!token.IsCancellationRequested) {
                             if (receiver.IsCompleted) { receiver.GetAwaiter().GetResult(); throw new WebSocketException("Hub-WebSocket wurde beendet."); }
@@ -706,10 +706,10 @@ namespace BelreTo
                             var current = Capture(); if (current == null || current.SessionId != first.SessionId) return;
                             SendPresentation(socket, current.SessionId, connectionCancel.Token);
                             if (current.InputSequence != sent) {
-                                bool includeFeatures = !String.Equals(lastFeatures, current.Features, StringComparison.Ordinal);
+                                bool includeFeatures = !String.Equals(lastFeatures, current.Features, StringComparison.Ordinal) || !String.Equals(lastCatalog, current.LayerCatalog, StringComparison.Ordinal);
                                 delivery.Restart();
                                 Send(socket, StateEnvelope("state.update", current, NextSourceSequence(current.SessionId), includeFeatures), connectionCancel.Token);
-                                sent = current.InputSequence; lastFeatures = current.Features;
+                                sent = current.InputSequence; lastFeatures = current.Features; lastCatalog = current.LayerCatalog;
                             }
                         }
                     } catch { if (receiver.IsCompleted && !token.IsCancellationRequested) receiver.GetAwaiter().GetResult(); throw; }
