@@ -69,7 +69,7 @@ namespace BelreTo {
        foreach(string fieldName in new[]{"_gameButton","_lanAddress","_hubButton"}){
         var status=(ToolStripButton)Field(form,fieldName);
         var events=(EventHandlerList)typeof(Component).GetProperty("Events",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(status,null);
-        var click=typeof(ToolStripItem).GetField("EventClick",BindingFlags.Static|BindingFlags.NonPublic).GetValue(null);
+        var click=(typeof(ToolStripItem).GetField("EventClick",BindingFlags.Static|BindingFlags.NonPublic)??typeof(ToolStripItem).GetField("ClickEvent",BindingFlags.Static|BindingFlags.NonPublic)).GetValue(null);
         Assert(events[click]==null && !status.CheckOnClick && status.Enabled,"Status hat weiterhin eine Klickaktion oder abweichende deaktivierte Optik: "+fieldName);
         bool checkedBefore=status.Checked;string textBefore=status.Text;int formCount=Application.OpenForms.Count;
         status.PerformClick();

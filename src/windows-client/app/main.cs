@@ -27,7 +27,11 @@ namespace BelreTo
         {
             _top = top;
             _map = map;
+            ToolStripLayoutStyle layoutStyle = _top.LayoutStyle;
+            _top.SuspendLayout();
             _top.Dock = DockStyle.None;
+            _top.LayoutStyle = layoutStyle;
+            _top.ResumeLayout();
             _map.Dock = DockStyle.None;
             Controls.Add(_top);
             Controls.Add(_map);
