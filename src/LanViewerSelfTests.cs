@@ -105,7 +105,7 @@ namespace BelreTo
         private static EventConnection OpenEvents(string address, string token)
         {
             var request = (HttpWebRequest)WebRequest.Create(address + "/events?token=" + token);
-            request.Timeout = 3000; request.ReadWriteTimeout = 3000; request.KeepAlive = true;
+            request.Timeout = 3000; request.ReadWriteTimeout = 3000; request.KeepAlive = true; request.ServicePoint.ConnectionLimit = 8;
             return new EventConnection((HttpWebResponse)request.GetResponse());
         }
 

@@ -548,7 +548,7 @@ namespace BelreTo
                     if (requestLayer) { var requested = LayerRequested; if (requested != null) requested(id); }
                     if (data == null) { WriteStatus(stream, 202, "Layer wird vorbereitet"); return; }
                     var extra = string.Format(CultureInfo.InvariantCulture,
-                        "X-WF-Layer-Bounds: {0:R},{1:R},{2:R},{3:R}\r\nX-WF-Layer-Revision: {4}\r\n",
+                        "X-SELVILOR-Layer-Bounds: {0:R},{1:R},{2:R},{3:R}\r\nX-SELVILOR-Layer-Revision: {4}\r\n",
                         bounds.X, bounds.Y, bounds.Width, bounds.Height, revision);
                     WriteBytes(stream, 200, "image/png", data, extra, "private, max-age=60");
                     return;
