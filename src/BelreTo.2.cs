@@ -317,7 +317,7 @@ namespace BelreTo
             UpdateContentSize();
         }
 
-        private static Label SectionTitle(string text)
+        internal static Label SectionTitle(string text)
         {
             return new Label
             {
@@ -328,7 +328,7 @@ namespace BelreTo
             };
         }
 
-        private static Label FieldLabel(string text)
+        internal static Label FieldLabel(string text)
         {
             return new Label
             {
@@ -340,7 +340,7 @@ namespace BelreTo
             };
         }
 
-        private static TextBox ReadOnlyAddress(string name)
+        internal static TextBox ReadOnlyAddress(string name)
         {
             return new WfTextBox
             {
@@ -351,7 +351,7 @@ namespace BelreTo
             };
         }
 
-        private static Button ActionButton(string text, string role = null)
+        internal static Button ActionButton(string text, string role = null)
         {
             return new WfButton
             {
@@ -363,7 +363,7 @@ namespace BelreTo
             };
         }
 
-        private static FlowLayoutPanel Actions()
+        internal static FlowLayoutPanel Actions()
         {
             return new FlowLayoutPanel
             {
@@ -479,7 +479,7 @@ namespace BelreTo
             else _lanQr.Visible = false;
         }
 
-        private static string PreferredLanAddress(string addresses)
+        internal static string PreferredLanAddress(string addresses)
         {
             if (string.IsNullOrWhiteSpace(addresses)) return null;
             foreach (string raw in addresses.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
@@ -664,7 +664,7 @@ namespace BelreTo
             if (_connectionChanged != null) _connectionChanged();
         }
 
-        private static void CopyText(string value, Button button, string confirmation)
+        internal static void CopyText(string value, Button button, string confirmation)
         {
             if (string.IsNullOrWhiteSpace(value)) return;
             try
@@ -682,7 +682,7 @@ namespace BelreTo
             }
         }
 
-        private static void OpenUrl(string value)
+        internal static void OpenUrl(string value)
         {
             Uri uri;
             if (!Uri.TryCreate(value, UriKind.Absolute, out uri) || (uri.Scheme != "http" && uri.Scheme != "https")) return;

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -41,7 +40,7 @@ namespace BelreTo
             _grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             _grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 122));
             for (int i = 0; i < 4; i++) _grid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            Label header = new Label { Text = UiText.Get("localNetwork"), AutoSize = true, Font = new Font("Segoe UI Semibold", 13F, FontStyle.Bold), Margin = new Padding(0, 0, 0, 8) };
+            Label header = HubSettingsDialog.SectionTitle(UiText.Get("localNetwork"));
             _grid.Controls.Add(header, 0, 0);
             _grid.SetColumnSpan(header, 2);
             _lanStatus = new WfStatusChip { Name = "LanStatusChip", Text = UiText.Get("connectionInactive"), Anchor = AnchorStyles.Right };
@@ -49,12 +48,12 @@ namespace BelreTo
             _lanEnabled = new WfCheckBox { Name = "LanEnabled", Text = UiText.Get("connectionLanEnable"), Checked = lanEnabled, AutoSize = true, Margin = new Padding(0, 10, 0, 9) };
             _grid.Controls.Add(_lanEnabled, 0, 1);
             _grid.SetColumnSpan(_lanEnabled, 2);
-            _grid.Controls.Add(new Label { Text = UiText.Get("localAddress"), AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(0, 8, 16, 8), ForeColor = AppTheme.Muted }, 0, 2);
-            _lanAddress = new WfTextBox { Name = "LanAddress", Dock = DockStyle.Fill, ReadOnly = true, Margin = new Padding(0, 4, 0, 4) };
+            _grid.Controls.Add(HubSettingsDialog.FieldLabel(UiText.Get("localAddress")), 0, 2);
+            _lanAddress = HubSettingsDialog.ReadOnlyAddress("LanAddress");
             _grid.Controls.Add(_lanAddress, 1, 2);
-            FlowLayoutPanel actions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true, Margin = new Padding(0) };
-            _lanCopy = ActionButton(UiText.Get("copyAddress"));
-            _lanOpen = ActionButton(UiText.Get("openBrowser"));
+            FlowLayoutPanel actions = HubSettingsDialog.Actions();
+            _lanCopy = HubSettingsDialog.ActionButton(UiText.Get("copyAddress"));
+            _lanOpen = HubSettingsDialog.ActionButton(UiText.Get("openBrowser"));
             actions.Controls.Add(_lanCopy);
             actions.Controls.Add(_lanOpen);
             _grid.Controls.Add(actions, 1, 3);
@@ -63,7 +62,7 @@ namespace BelreTo
             _grid.SetRowSpan(_lanQr, 3);
             _card.Controls.Add(_grid);
 
-            _close = ActionButton(UiText.Get("connectionClose"));
+            _close = HubSettingsDialog.ActionButton(UiText.Get("connectionClose"));
             _close.DialogResult = DialogResult.OK;
             _close.MinimumSize = new Size(110, 38);
             _close.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
@@ -72,16 +71,11 @@ namespace BelreTo
             Controls.Add(_close);
 
             _lanEnabled.CheckedChanged += LanEnabledChanged;
-            _lanCopy.Click += (s, e) => CopyAddress();
-            _lanOpen.Click += (s, e) => OpenAddress();
+            _lanCopy.Click += (s, e) => HubSettingsDialog.CopyText(_currentLanAddress, _lanCopy, UiText.Get("addressCopied"));
+            _lanOpen.Click += (s, e) => HubSettingsDialog.OpenUrl(_currentLanAddress);
             AppTheme.Apply(this);
             UpdateLanAddress(lanAddresses);
             FitContent();
-        }
-
-        private static Button ActionButton(string text)
-        {
-            return new WfButton { Text = text, AutoSize = true, MinimumSize = new Size(112, 36), Margin = new Padding(0, 4, 8, 4) };
         }
 
         private void FitContent()
@@ -112,7 +106,7 @@ namespace BelreTo
 
         private void UpdateLanAddress(string addresses)
         {
-            _currentLanAddress = PreferredLanAddress(addresses);
+            _currentLanAddress = HubSettingsDialog.PreferredLanAddress(addresses);
             bool active = _lanEnabled.Checked && _currentLanAddress != null;
             _lanStatus.Active = active;
             _lanStatus.Text = active ? UiText.Get("connectionActive") : UiText.Get("connectionInactive");
@@ -133,43 +127,6 @@ namespace BelreTo
                 _lanQr.Visible = true;
             }
             catch (ArgumentException) { }
-        }
-
-        private static string PreferredLanAddress(string addresses)
-        {
-            if (string.IsNullOrWhiteSpace(addresses)) return null;
-            foreach (string raw in addresses.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string address = raw.Trim();
-                if (address.Length > 0 && address.IndexOf("127.0.0.1", StringComparison.Ordinal) < 0) return address;
-            }
-            return null;
-        }
-
-        private void CopyAddress()
-        {
-            if (string.IsNullOrWhiteSpace(_currentLanAddress)) return;
-            try
-            {
-                Clipboard.SetText(_currentLanAddress);
-                string old = _lanCopy.Text;
-                _lanCopy.Text = UiText.Get("addressCopied");
-                Timer timer = new Timer { Interval = 1400 };
-                timer.Tick += (s, e) => { timer.Stop(); timer.Dispose(); if (!_lanCopy.IsDisposed) _lanCopy.Text = old; };
-                timer.Start();
-            }
-            catch (Exception ex)
-            {
-                WfMessageBox.Show(UiText.Get("copyFailed") + ex.Message, "Information", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-        }
-
-        private void OpenAddress()
-        {
-            Uri uri;
-            if (!Uri.TryCreate(_currentLanAddress, UriKind.Absolute, out uri) || (uri.Scheme != "http" && uri.Scheme != "https")) return;
-            try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
-            catch (Exception ex) { WfMessageBox.Show(UiText.Get("browserOpenError") + ex.Message, "Information", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 
         protected override void Dispose(bool disposing)
