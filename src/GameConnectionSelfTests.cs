@@ -14,7 +14,7 @@ namespace BelreTo {
   static void Assert(bool condition,string message){if(!condition)throw new InvalidOperationException(message);}
   static string Fixture(){return (string)typeof(SelfTests).GetMethod("SnapshotXml",BindingFlags.Static|BindingFlags.NonPublic).Invoke(null,new object[]{1L,200L,0d});}
   static string ArtifactDirectory{get{return (string)typeof(SelfTests).GetField("_artifactDirectory",BindingFlags.Static|BindingFlags.NonPublic).GetValue(null);}}
-  static void DisposeWorkers(MainForm form){
+  internal static void DisposeWorkers(MainForm form){
    ((LanViewerServer)Field(form,"_lanServer")).Dispose();
    ((HubSourceClient)Field(form,"_hubClient")).Dispose();
   }

@@ -80,10 +80,7 @@ namespace BelreTo {
        header.PerformLayout();
        Assert(form.Bounds==normalBounds,"Fenstergröße nach F11 nicht wiederhergestellt ("+language+")");
        AssertNormal(form,header,top,map,language+", F11");
-      }finally{
-       ((LanViewerServer)Field(form,"_lanServer")).Dispose();
-       ((HubSourceClient)Field(form,"_hubClient")).Dispose();
-      }
+      }finally{GameConnectionSelfTests.DisposeWorkers(form);}
      }
     }
    }finally{UiText.Language=oldLanguage;}

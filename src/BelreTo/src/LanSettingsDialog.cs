@@ -112,12 +112,7 @@ namespace BelreTo
             _lanStatus.Text = active ? UiText.Get("connectionActive") : UiText.Get("connectionInactive");
             _lanAddress.Text = _currentLanAddress ?? UiText.Get("lanInactive");
             _lanCopy.Enabled = _lanOpen.Enabled = active;
-            if (_qrCode != null)
-            {
-                _lanQr.Image = null;
-                _qrCode.Dispose();
-                _qrCode = null;
-            }
+            ReleaseQrCode();
             _lanQr.Visible = false;
             if (!active) return;
             try
@@ -129,14 +124,17 @@ namespace BelreTo
             catch (ArgumentException) { }
         }
 
+        private void ReleaseQrCode()
+        {
+            if (_qrCode == null) return;
+            _lanQr.Image = null;
+            _qrCode.Dispose();
+            _qrCode = null;
+        }
+
         protected override void Dispose(bool disposing)
         {
-            if (disposing && _qrCode != null)
-            {
-                _lanQr.Image = null;
-                _qrCode.Dispose();
-                _qrCode = null;
-            }
+            if (disposing) ReleaseQrCode();
             base.Dispose(disposing);
         }
     }
