@@ -34,7 +34,6 @@ namespace BelreTo
 
     internal static class MapImageLoader
     {
-        private const uint DdsMagic = 0x20534444; // "DDS "
         private const string PdaCapturePrefix = "BelreTo_PDA_Capture_";
         private static volatile string _gameRoot;
 
@@ -141,7 +140,7 @@ namespace BelreTo
         {
             using (MemoryStream stream = new MemoryStream(data, false))
             {
-                if (data.Length >= 4 && BitConverter.ToUInt32(data, 0) == DdsMagic) return DdsDecoder.Decode(stream);
+                if (data.Length >= 4 && BitConverter.ToUInt32(data, 0) == DdsDecoder.DdsMagic) return DdsDecoder.Decode(stream);
                 try
                 {
                     using (Image image = Image.FromStream(stream, false, true)) return new Bitmap(image);

@@ -9,7 +9,7 @@ namespace BelreTo
 {
     internal static class DdsDecoder
     {
-        private const uint DdsMagic = 0x20534444; // "DDS "
+        internal const uint DdsMagic = 0x20534444; // "DDS "
         private const uint FourCcFlag = 0x00000004;
         private const uint RgbFlag = 0x00000040;
 
