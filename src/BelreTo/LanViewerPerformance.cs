@@ -149,7 +149,7 @@ namespace BelreTo
                             marker.MapV = Math.Min(1, Math.Max(0, marker.MapV + (random.NextDouble() - .5) * .002));
                             marker.MapRotation = random.NextDouble() * 6.28 - 3.14;
                         }
-                        lock (published) published[snapshot.Sequence] = Stopwatch.GetTimestamp();
+                        published[snapshot.Sequence] = Stopwatch.GetTimestamp();
                         watch.Restart();
                         server.Publish(snapshot, fields, pois, bales);
                         publishCost.Add(watch.Elapsed.TotalMilliseconds);
@@ -171,7 +171,7 @@ namespace BelreTo
                             foreach (KeyValuePair<long, long> item in client.Received)
                             {
                                 long sent;
-                                lock (published) if (!published.TryGetValue(item.Key, out sent)) continue;
+                                if (!published.TryGetValue(item.Key, out sent)) continue;
                                 latencies.Add((item.Value - sent) * 1000d / Stopwatch.Frequency);
                             }
                     int[] counts = clients.Select(c => { lock (c.Received) return c.Received.Count; }).ToArray();
@@ -237,9 +237,11 @@ namespace BelreTo
                     stream.CopyTo(buffer);
                     response = buffer.ToArray();
                 }
-                string text = Encoding.ASCII.GetString(response);
-                Match status = Regex.Match(text, @"^HTTP/1\.1 (\d{3}) ");
-                int headerEnd = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+                // Nur den Kopf dekodieren: den Rumpf (bis zu mehrere MB) als Text zu kopieren, verfälschte die gemessene Antwortzeit.
+                int headerEnd = -1;
+                for (int i = 0; i + 3 < response.Length && headerEnd < 0; i++)
+                    if (response[i] == '\r' && response[i + 1] == '\n' && response[i + 2] == '\r' && response[i + 3] == '\n') headerEnd = i;
+                Match status = Regex.Match(Encoding.ASCII.GetString(response, 0, Math.Max(0, headerEnd)), @"^HTTP/1\.1 (\d{3}) ");
                 if (!status.Success || headerEnd < 0) throw new IOException("Keine HTTP-Antwort auf " + path.Split('?')[0]);
                 bodyBytes = response.Length - headerEnd - 4;
                 return int.Parse(status.Groups[1].Value, Invariant);
