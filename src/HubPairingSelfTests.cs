@@ -13,6 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using static BelreTo.LayerSelfTests;
 
 namespace BelreTo {
  // Stands in for the WelriNex Hub inside the self-tests: a loopback-only HTTP/WebSocket responder that records every
@@ -145,24 +146,13 @@ namespace BelreTo {
   const string PairPath="/api/v1/telemetry/source/pair",LivePath="/api/v1/telemetry/source/live-link";
   const string Valid="\"ok\":true,\"serverId\":\"tsrv_x\",\"sourceId\":\"tsrc_x\",\"sourceCredential\":\"synthetic\",\"wsUrl\":\"wss://hub.example/ws\"";
   static void Assert(bool condition,string message){if(!condition)throw new InvalidOperationException(message);}
-  internal static object Field(object target,string name){return target.GetType().GetField(name,BindingFlags.Instance|BindingFlags.NonPublic).GetValue(target);}
-  internal static object Invoke(object target,string name,params object[] args){return target.GetType().GetMethod(name,BindingFlags.Instance|BindingFlags.NonPublic).Invoke(target,args);}
   internal static object Captured(HubSourceClient client,string member){object data=Invoke(client,"Capture");return data==null?null:data.GetType().GetField(member).GetValue(data);}
-  internal static bool WaitFor(Func<bool> condition,int milliseconds){
-   DateTime deadline=DateTime.UtcNow.AddMilliseconds(milliseconds);
-   while(!condition()){if(DateTime.UtcNow>deadline)return false;Application.DoEvents();Thread.Sleep(20);}
-   return true;
-  }
   internal static AppConfig PairedConfig(FakeHub hub,string serverId,string credential){
    var config=new AppConfig{HubEnabled=true,HubServerId=serverId,HubSourceId="tsrc_"+serverId.Substring(5),HubServerName="Testhof",HubSourceKind="app",HubBaseUrl=hub.BaseUrl};
    config.SetHubSourceCredential(credential);
    return config;
   }
   internal static FakeHub.Reply Live(string serverId,bool active=false){return new FakeHub.Reply(200,"{\"ok\":true,\"active\":"+(active?"true,\"url\":\" https://Hub.Example/telemetrie/live/abc \"":"false")+",\"serverId\":\""+serverId+"\"}");}
-  internal static TelemetrySnapshot Snapshot(long sequence){
-   string xml=(string)typeof(SelfTests).GetMethod("SnapshotXml",BindingFlags.Static|BindingFlags.NonPublic).Invoke(null,new object[]{sequence,sequence*200,0d});
-   using(var stream=new MemoryStream(Encoding.UTF8.GetBytes(xml),false))return TelemetryReader.Parse(stream);
-  }
   internal static FieldSnapshot Fields(string mapId,string sessionId,int revision,string number){
    var fields=new FieldSnapshot{MapId=mapId,SessionId=sessionId,Revision=revision};
    fields.Fields.Add(new FieldShape{Id=Int32.Parse(number),Number=number,FarmlandId=7,OwnerFarmId=1,Color=Color.Green,Label=new PointF(.5f,.5f),Center=new PointF(.5f,.5f),
@@ -332,7 +322,7 @@ namespace BelreTo {
      FakeHub.Request upgrade=hub.RequestsTo("/ws/telemetry/source")[0];
      Assert(upgrade.Header("Authorization")=="Bearer wait-credential"&&(upgrade.Header("Sec-WebSocket-Protocol")??"").Contains("wf-telemetry-v1"),"WebSocket meldet sich nicht mit Credential und Unterprotokoll an");
      hub.Send("{\"type\":\"hub.ready\"}");
-     Assert(WaitFor(()=>client.Status=="Gekoppelt · warte auf Telemetrie",3000),"Status nach hub.ready ohne Spiel falsch: "+client.Status);
+     Assert(Pump(()=>client.Status=="Gekoppelt · warte auf Telemetrie",3),"Status nach hub.ready ohne Spiel falsch: "+client.Status);
      Assert(hub.Receive(1000)==null,"Ohne Spiel werden weitere Nachrichten gesendet");
      client.Publish(Snapshot(10),null,null);
      Assert(Invoke(client,"Capture")!=null&&Captured(client,"Overview")==null,"Telemetrie ohne Übersichtskarte falsch erfasst");
@@ -411,7 +401,7 @@ namespace BelreTo {
       hub.Handler=request=>new FakeHub.Reply(401,"{}");
       int before=hub.Requests.Count;
       client.Start();
-      Assert(WaitFor(()=>hub.Requests.Count>before,3000)&&WaitFor(()=>client.Status=="Kopplung abgewiesen",1000),"Arbeitsschleife zeigt die Abweisung nicht");
+      Assert(Pump(()=>hub.Requests.Count>before,3)&&Pump(()=>client.Status=="Kopplung abgewiesen",1),"Arbeitsschleife zeigt die Abweisung nicht");
       Thread.Sleep(1500);
       List<FakeHub.Request> started=hub.Requests.GetRange(before,hub.Requests.Count-before);
       Assert(started.Count==1&&started[0].Path==LivePath&&started[0].Method=="GET","Abgewiesene Kopplung verbindet weiter oder öffnet den WebSocket");

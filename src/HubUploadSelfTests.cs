@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using static BelreTo.HubPairingSelfTests;
+using static BelreTo.LayerSelfTests;
 
 namespace BelreTo {
  internal static class HubUploadSelfTests {
@@ -48,7 +49,7 @@ namespace BelreTo {
      first.Cancel();
      Assert(blocked.Wait(300)&&images[0]==0,"Abbruch löst einen wartenden Upload nicht sofort");
     }
-    Assert(WaitFor(()=>Interlocked.Read(ref images[1])>0,1000),"Bild-Upload läuft nach dem Livevorrang nicht weiter");
+    Assert(Pump(()=>Interlocked.Read(ref images[1])>0,1),"Bild-Upload läuft nach dem Livevorrang nicht weiter");
     second.Cancel();waiting.Wait(1000);
     var cancelled=Stopwatch.StartNew();
     bool thrown=false;
@@ -68,17 +69,17 @@ namespace BelreTo {
      client.Publish(Snapshot(10),null,null);
      client.Start();
      client.SetLayerImage("test-session","VANILLA_GROWTH",5,new RectangleF(0,0,1,1),png);
-     Assert(WaitFor(()=>hub.RequestsTo(LayerPath).Count==1&&hub.RequestsTo(LayerPath)[0].Received>0,5000),"Layer-Upload beginnt nicht");
+     Assert(Pump(()=>hub.RequestsTo(LayerPath).Count==1&&hub.RequestsTo(LayerPath)[0].Received>0,5),"Layer-Upload beginnt nicht");
      FakeHub.Request upload=hub.RequestsTo(LayerPath)[0];
      Assert(upload.Method=="PUT"&&upload.Path==LayerPath+"VANILLA_GROWTH?sessionId=test-session&revision=5&bounds=0%2C0%2C1%2C1"&&upload.Header("Authorization")=="Bearer upload-credential"&&
       upload.Header("Content-Type")=="image/png"&&upload.Expected==png.Length,"Layer-Upload mit falscher Adresse, Credential oder Länge");
      client.Stop();
-     Assert(WaitFor(()=>upload.Dropped,3000)&&upload.Received<png.Length,"Stop bricht den laufenden Layer-Upload nicht ab");
+     Assert(Pump(()=>upload.Dropped,3)&&upload.Received<png.Length,"Stop bricht den laufenden Layer-Upload nicht ab");
      var uploaded=(Dictionary<string,long>)Field(client,"_uploadedLayerRevisions");
-     Assert(WaitFor(()=>{lock(Field(client,"_sync"))return !uploaded.ContainsKey("VANILLA_GROWTH");},2000),"Abgebrochener Layer gilt weiter als übertragen");
+     Assert(Pump(()=>{lock(Field(client,"_sync"))return !uploaded.ContainsKey("VANILLA_GROWTH");},2),"Abgebrochener Layer gilt weiter als übertragen");
      client.Start();
      client.SetLayerImage("test-session","VANILLA_GROWTH",5,new RectangleF(0,0,1,1),png);
-     Assert(WaitFor(()=>hub.RequestsTo(LayerPath).Count==2&&hub.RequestsTo(LayerPath)[1].Received>0,5000),"Abgebrochener Layer wird nicht erneut übertragen");
+     Assert(Pump(()=>hub.RequestsTo(LayerPath).Count==2&&hub.RequestsTo(LayerPath)[1].Received>0,5),"Abgebrochener Layer wird nicht erneut übertragen");
      upload=hub.RequestsTo(LayerPath)[1];
      client.EndSession();
      Thread.Sleep(300);
@@ -113,7 +114,7 @@ namespace BelreTo {
       "Angeforderte Übersichtskarte wird nicht vor dem Anfangsstand übertragen");
      Assert(snapshot!=null&&snapshot.StartsWith("{\"type\":\"state.snapshot\"",StringComparison.Ordinal)&&snapshot.Contains("\"seq\":1,")&&snapshot.Contains("\"features\":")&&snapshot.Contains("\"layerCatalog\":[{")&&snapshot.Contains("\"state\":{"),
       "Anfangsstand ist unvollständig: "+snapshot);
-     Assert(WaitFor(()=>client.Status=="Online",2000),"Client ist nach dem Anfangsstand nicht online");
+     Assert(Pump(()=>client.Status=="Online",2),"Client ist nach dem Anfangsstand nicht online");
      var burst=new List<TelemetrySnapshot>();
      for(long sequence=12;sequence<=16;sequence++)burst.Add(Snapshot(sequence));
      client.Publish(Snapshot(11),fields,pois);

@@ -9,7 +9,6 @@ using System.Xml.Linq;
 namespace BelreTo {
  internal static class OpenPointsSelfTests {
   static void Assert(bool condition, string message) { if (!condition) throw new InvalidOperationException(message); }
-  static object Field(object target, string name) { return LayerSelfTests.Field(target, name); }
 
   static TelemetrySnapshot Hud(string xml, string mode = "desktop", string sourceType = "localPlayerVehicle", string vehicle = "v1") {
    var snapshot = new TelemetrySnapshot { SourceMode = mode, SessionId = "s1", Map = new MapData { Id = "m1" }, LocalPlayer = new MarkerData { Id = "1", FarmId = 1, SourceType = sourceType, CurrentVehicleId = vehicle } };
@@ -60,7 +59,7 @@ namespace BelreTo {
     string upper = canvas.GetHoverText(new Point(300, 100)), lower = canvas.GetHoverText(new Point(300, 300));
     Assert(upper.Contains(string.Format(UiText.Get("groundState"), "gepflügt")) && upper.Contains("pH-Wert: 6.5"), "Hover zeigt nicht die lokale Rasterzelle: " + upper);
     Assert(lower.Contains(string.Format(UiText.Get("growth"), "Wächst")) && lower.Contains("pH-Wert: 7.0"), "Hover zeigt falsche Rasterzeile: " + lower);
-    double ahead = ((DateTime)Field(panel, "_hoverGrowthUntilUtc") - DateTime.UtcNow).TotalSeconds;
+    double ahead = ((DateTime)LayerSelfTests.Field(panel, "_hoverGrowthUntilUtc") - DateTime.UtcNow).TotalSeconds;
     Assert(ahead > 2 && ahead <= 3, "Hover fordert keine aktuellen Wachstumsdaten für 3 s an");
     Assert(MapCanvas.RasterState(growth, .5, .25) == "gepflügt" && MapCanvas.RasterState(growth, .4999, .25) == "Wächst" && MapCanvas.RasterState(growth, 1, .25) == "", "Rasterzelle an den Zellgrenzen falsch");
 
@@ -89,7 +88,7 @@ namespace BelreTo {
     string field = UiText.Format("field", "5");
     Assert(canvas.GetHoverText(new Point(101, 200)).StartsWith(field, StringComparison.Ordinal) && canvas.GetHoverText(new Point(299, 200)).StartsWith(field, StringComparison.Ordinal), "Punkt 1 px innerhalb des Feldrands ohne Hover");
     Assert(canvas.GetHoverText(new Point(99, 200)) == "" && canvas.GetHoverText(new Point(301, 200)) == "", "Punkt 1 px außerhalb des Feldrands mit Hover");
-    var card = (WfHoverCard)Field(canvas, "_hoverTip");
+    var card = (WfHoverCard)LayerSelfTests.Field(canvas, "_hoverTip");
     foreach (Point point in new[] { new Point(395, 395), new Point(395, 5), new Point(5, 395) }) {
      card.ShowAt(field + "\n" + string.Format(UiText.Get("groundState"), "gepflügt") + "\npH-Wert: 6.5", point, canvas.ClientRectangle);
      Assert(card.Visible && canvas.ClientRectangle.Contains(card.Bounds) && !card.Bounds.Contains(point), "Hoverkarte verlässt die Karte oder liegt unter dem Mauszeiger bei " + point + ": " + card.Bounds);
@@ -138,7 +137,7 @@ namespace BelreTo {
     var config = new AppConfig();
     using (var canvas = new MapCanvas { Size = new Size(1280, 720) }) {
      canvas.ConfigureHud(config);
-     var hud = (LocalVehicleHudPanel)Field(canvas, "_localHud");
+     var hud = (LocalVehicleHudPanel)LayerSelfTests.Field(canvas, "_localHud");
      var data = new LocalVehicleHudData { fills = { new LocalFill { name = "Weizen", level = 10, capacity = 100 }, new LocalFill { name = "Diesel", level = 50, capacity = 100 } } };
      data.values["speed"] = "12";
      hud.UpdateData(data, "L"); hud.LayoutInViewport(canvas.ClientSize);
@@ -165,7 +164,7 @@ namespace BelreTo {
      Assert(items[0].Text == "Size  100 %" && items[2].Text == "Background  65 %" && items[4].Text == "Reset", "HUD-Einstellungsmenü (EN) nicht übersetzt");
 
      foreach (string name in new[] { "_helpers", "_contracts" }) {
-      var monitor = (HelperMonitorPanel)Field(canvas, name);
+      var monitor = (HelperMonitorPanel)LayerSelfTests.Field(canvas, name);
       monitor.UpdateData(null, true, false);
       Assert(monitor.Left == 12 && (name == "_contracts" ? monitor.Top == 12 : monitor.Bottom == 708), name + ": Standardlage falsch: " + monitor.Bounds);
       if (name == "_helpers") config.HelperScale = 3; else config.ContractScale = 3;
