@@ -59,6 +59,7 @@ namespace BelreTo.Standin
         private static readonly (double U, double V)[] FieldTwo = { (.56, .6), (.83, .59), (.84, .67), (.7, .69), (.565, .675) };
         private readonly string _folder, _sessionId;
         private readonly bool _dedicated, _corrupt;
+        private readonly Dictionary<string, byte[][]> _nativeFiles = new Dictionary<string, byte[][]>();
         private LayerSpec[] _layers;
         private string _imageFilename, _catalogStatus = "ready", _deltaLayer;
         private long _sequence, _handledRequest, _rasterSequence, _deltaBase, _deltaSequence;
@@ -331,41 +332,51 @@ namespace BelreTo.Standin
         private string WriteNative(LayerSpec layer, long request, int resolution, double t)
         {
             var clock = Stopwatch.StartNew();
-            string slot = _nativeSlotB ? "B" : "A", valueFile, coverFile = null, auxFile = null;
+            string slot = _nativeSlotB ? "B" : "A";
             _nativeSlotB = !_nativeSlotB;
             long sequence = ++_rasterSequence;
+            bool pf = layer.Id == "PF_NITROGEN";
+            string extension = pf ? ".grle" : ".gdm", valueFile = "native_value_" + slot + extension, otherFile = (pf ? "native_cover_" : "native_aux_") + slot + extension;
+            byte[][] files = NativeFiles(layer.Id);
+            WriteBytes(valueFile, files[0]);
+            WriteBytes(otherFile, files[1]);
             var validation = new StringBuilder();
-            if (layer.Id == "PF_NITROGEN")
+            if (!pf)
+                for (int i = 0; i < 64; i++)
+                {
+                    double u = i < 32 ? .23 + .25 * (i % 8) / 7 : .57 + .26 * (i % 8) / 7, v = (i < 32 ? .27 : .6) + .07 * (i / 8 % 4) / 3;
+                    int x = (int)(u * resolution), y = (int)(v * resolution);
+                    // The centre of the source pixel that the game samples for target cell c.
+                    Func<int, int, double> source = (c, size) => ((int)((long)(2 * c + 1) * size / (2 * resolution)) + .5) / size;
+                    int classValue = CropClass(CropRaw(source(x, 2048), source(y, 2048)), CropGround(source(x, 1024), source(y, 1024)));
+                    validation.Append(Tag("validation", true, "x", x, "y", y, "classValue", classValue));
+                }
+            var attributes = new List<object> { "schemaVersion", 1, "complete", true, "dataSource", layer.Native.Substring(12, layer.Native.IndexOf('"', 12) - 12), "sequence", sequence, "requestSequence", request, "mapId", MapId, "sessionId", _sessionId, "layerId", layer.Id,
+                "legendRevision", 1, "width", resolution, "height", resolution, "totalExportMs", Math.Round(clock.Elapsed.TotalMilliseconds, 3), "bounds", "0 0 1 1", "valueFile", valueFile };
+            attributes.AddRange(pf ? new object[] { "coverFile", otherFile } : new object[] { "auxFile", otherFile, "validationCount", 64 });
+            Write("native_layer_" + slot + ".xml", Tag("nativeLayer", false, attributes.ToArray()) + validation + "</nativeLayer>\n");
+            return "native_layer_" + slot + ".xml sequence " + sequence + (_corrupt ? " (corrupt " + valueFile + ")" : "");
+        }
+
+        // The made-up farm never changes, so each layer's two native files are encoded once and only copied on later
+        // requests (the program asks again every few seconds while markers move; encoding takes up to a second).
+        private byte[][] NativeFiles(string layerId)
+        {
+            if (_nativeFiles.TryGetValue(layerId, out byte[][] files)) return files;
+            if (layerId == "PF_NITROGEN")
             {
                 byte[] value = new byte[1024 * 1024], cover = new byte[1024 * 1024];
                 for (int i = 0; i < value.Length; i++) { double u = (i % 1024 + .5) / 1024, v = (i / 1024 + .5) / 1024; value[i] = (byte)NitrogenRaw(u, v); cover[i] = (byte)NitrogenCover(u, v); }
-                valueFile = "native_value_" + slot + ".grle"; coverFile = "native_cover_" + slot + ".grle";
-                WriteBytes(valueFile, Formats.Grle(1024, 1024, value, _corrupt));
-                WriteBytes(coverFile, Formats.Grle(1024, 1024, cover, false));
+                files = new[] { Formats.Grle(1024, 1024, value, _corrupt), Formats.Grle(1024, 1024, cover, false) };
             }
             else
             {
                 uint[] value = new uint[2048 * 2048], ground = new uint[1024 * 1024];
                 for (int i = 0; i < value.Length; i++) value[i] = CropRaw((i % 2048 + .5) / 2048, (i / 2048 + .5) / 2048);
                 for (int i = 0; i < ground.Length; i++) ground[i] = CropGround((i % 1024 + .5) / 1024, (i / 1024 + .5) / 1024);
-                valueFile = "native_value_" + slot + ".gdm"; auxFile = "native_aux_" + slot + ".gdm";
-                WriteBytes(valueFile, Formats.Gdm(2048, 10, new[] { 5 }, 5, value, _corrupt));
-                WriteBytes(auxFile, Formats.Gdm(1024, 4, new int[0], 0, ground, false));
-                for (int i = 0; i < 64; i++)
-                {
-                    double u = i < 32 ? .23 + .25 * (i % 8) / 7 : .57 + .26 * (i % 8) / 7, v = (i < 32 ? .27 : .6) + .07 * (i / 8 % 4) / 3;
-                    int x = (int)(u * resolution), y = (int)(v * resolution);
-                    Func<int, int, int> source = (c, size) => (int)((long)(2 * c + 1) * size / (2 * resolution));
-                    int classValue = CropClass(value[source(y, 2048) * 2048 + source(x, 2048)], ground[source(y, 1024) * 1024 + source(x, 1024)]);
-                    validation.Append(Tag("validation", true, "x", x, "y", y, "classValue", classValue));
-                }
+                files = new[] { Formats.Gdm(2048, 10, new[] { 5 }, 5, value, _corrupt), Formats.Gdm(1024, 4, new int[0], 0, ground, false) };
             }
-            var attributes = new List<object> { "schemaVersion", 1, "complete", true, "dataSource", layer.Native.Substring(12, layer.Native.IndexOf('"', 12) - 12), "sequence", sequence, "requestSequence", request, "mapId", MapId, "sessionId", _sessionId, "layerId", layer.Id,
-                "legendRevision", 1, "width", resolution, "height", resolution, "totalExportMs", Math.Round(clock.Elapsed.TotalMilliseconds, 3), "bounds", "0 0 1 1", "valueFile", valueFile };
-            if (coverFile != null) attributes.AddRange(new object[] { "coverFile", coverFile });
-            if (auxFile != null) attributes.AddRange(new object[] { "auxFile", auxFile, "validationCount", 64 });
-            Write("native_layer_" + slot + ".xml", Tag("nativeLayer", false, attributes.ToArray()) + validation + "</nativeLayer>\n");
-            return "native_layer_" + slot + ".xml sequence " + sequence + (_corrupt ? " (corrupt " + valueFile + ")" : "");
+            return _nativeFiles[layerId] = files;
         }
 
         // ---- the made-up farm: two fields, growth, pH, nitrogen and the native maps behind them ----
