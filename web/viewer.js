@@ -32,7 +32,7 @@ atlas.src=q('/atlas.png');
 function labels(){
   document.documentElement.lang=lang;
   Array.prototype.forEach.call(document.querySelectorAll('[data-text]'),function(e){e.textContent=t(e.getAttribute('data-text'))});
-  layerSignature='';fillLayerSelect();
+  fillLayerSelect();
 }
 
 function onState(s){
@@ -124,7 +124,7 @@ function applyPresentation(p){
   CHECKS.forEach(function(id){$(id).checked=!!p[id]});
   if(sent[p.changeId])return;
   view.zoom=p.zoom;view.u=p.centerU;view.v=p.centerV;followKey=p.followKey||'';
-  if(p.layerId&&p.layerId!==preferredLayer){preferredLayer=p.layerId;storeLayer();layerSignature='';chooseLayer()}
+  if(p.layerId&&p.layerId!==preferredLayer){preferredLayer=p.layerId;storeLayer();chooseLayer()}
 }
 
 function sendPresentation(change){
