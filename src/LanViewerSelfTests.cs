@@ -98,7 +98,7 @@ namespace BelreTo
                     using (var client = new WebClient()) Assert(client.DownloadString(address + "/api/layers?token=0123456789abcdef0123456789abcdef").Contains("\"active\":false"), "Sitzungsende leert Browser-Layer nicht");
                 }
                 server.Stop();
-                var listener = new TcpListener(IPAddress.Loopback, port); listener.Start(); listener.Stop();
+                server.Start(port, "localhost"); Assert(server.IsRunning && server.Port == port, "LAN-Browser startet nach dem Stop nicht sofort wieder auf demselben Port");
             }
         }
 

@@ -102,7 +102,8 @@ namespace BelreTo
                 foreach (var address in addresses)
                 {
                     var listener = new TcpListener(address, port);
-                    listener.Server.ExclusiveAddressUse = true;
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT) listener.Server.ExclusiveAddressUse = true;
+                    else listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     listener.Start(32);
                     _listeners.Add(listener);
                 }
