@@ -172,18 +172,29 @@ namespace BelreTo {
         }
 
         public static void SingleInstance() {
-            string mutex = "Global\\BelreTo.InstanceTest." + Guid.NewGuid().ToString("N");
-            using (AppInstanceGuard first = new AppInstanceGuard(mutex, false)) {
-                if (!first.Acquired) throw new Exception("Erster App-Start wurde blockiert");
-                bool secondAcquired = true;
-                Thread secondThread = new Thread(delegate() {
-                    using (AppInstanceGuard second = new AppInstanceGuard(mutex, false)) secondAcquired = second.Acquired;
-                });
-                secondThread.Start(); secondThread.Join();
-                if (secondAcquired) throw new Exception("Zweite gleichzeitige App wurde zugelassen");
+            long logLength = File.Exists(AppLog.LogPath) ? new FileInfo(AppLog.LogPath).Length : 0;
+            System.Diagnostics.Process first = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, "\"" + Assembly.GetEntryAssembly().Location + "\"") { UseShellExecute = false });
+            try {
+                DateTime deadline = DateTime.UtcNow.AddSeconds(60);
+                while (!LogSince(logLength).Contains("Anwendung gestartet")) {
+                    if (first.HasExited || DateTime.UtcNow > deadline) throw new Exception("Erster App-Start wurde blockiert");
+                    Thread.Sleep(100);
+                }
+                using (AppInstanceGuard second = new AppInstanceGuard())
+                    if (second.Acquired) throw new Exception("Zweite gleichzeitige App wurde zugelassen");
+            } finally {
+                if (!first.HasExited) first.Kill();
+                first.WaitForExit();
             }
-            using (AppInstanceGuard restarted = new AppInstanceGuard(mutex, false)) {
+            using (AppInstanceGuard restarted = new AppInstanceGuard()) {
                 if (!restarted.Acquired) throw new Exception("Neustart nach Beenden wurde blockiert");
+            }
+        }
+
+        private static string LogSince(long offset) {
+            using (FileStream stream = new FileStream(AppLog.LogPath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)) {
+                stream.Seek(Math.Min(offset, stream.Length), SeekOrigin.Begin);
+                using (StreamReader reader = new StreamReader(stream)) return reader.ReadToEnd();
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Security.Principal;
 using System.Threading;
 
@@ -7,6 +8,7 @@ namespace BelreTo
     internal sealed class AppInstanceGuard : IDisposable
     {
         private readonly Mutex _mutex;
+        private readonly FileStream _lock;
         private bool _owned;
 
         public bool Acquired { get; private set; }
@@ -23,6 +25,12 @@ namespace BelreTo
             try { _owned = _mutex.WaitOne(0); }
             catch (AbandonedMutexException) { _owned = true; }
             if (!_owned) return;
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                _lock = new FileStream(Path.Combine(AppLog.DataDirectory, name.Replace('\\', '.') + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                try { _lock.Lock(0, 0); }
+                catch (IOException) { return; }
+            }
             if (checkLegacy)
             {
                 using (var current = System.Diagnostics.Process.GetCurrentProcess())
@@ -37,6 +45,7 @@ namespace BelreTo
         public void Dispose()
         {
             if (_owned) { _mutex.ReleaseMutex(); _owned = false; }
+            if (_lock != null) _lock.Dispose();
             _mutex.Dispose();
         }
     }
