@@ -61,6 +61,7 @@ namespace BelreTo
                     TestModernSelectionControls);
                 Test("App-Toolbar: Vollbild neben Vordergrund, ohne doppelten Trenner; obere Zeile ausgeblendet",
                     MainToolbarSelfTests.Run);
+                Test("Sprachwechsel zur Laufzeit: Toolbar und Ebenenauswahl DE/EN", MainToolbarSelfTests.Language);
                 Test("Dedicated-Telemetrie aktiviert Tray automatisch; Desktop und Beenden bleiben korrekt",
                     DediTraySelfTests.Run);
                 Test("Spielverbindung A/B/C: Standardpfad, fehlende/ungültige Daten und manuelle Auswahl",

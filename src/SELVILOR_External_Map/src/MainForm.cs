@@ -607,6 +607,7 @@ namespace BelreTo
                 if (_lanServer.IsRunning) _lanServer.Publish(_latestSnapshot, _canvas.Fields, _canvas.Pois, _canvas.Bales);
             }
             if (_lanServer.IsRunning) _lanServer.RefreshLanguage();
+            PopulateMonitors();
             PerformLayout();
         }
 

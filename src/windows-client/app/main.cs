@@ -41,6 +41,8 @@ namespace BelreTo
             _top.Layout += delegate { PerformLayout(); };
             _map.SizeChanged += delegate { PerformLayout(); };
             _top.VisibleChanged += delegate { PerformLayout(); };
+            foreach (ToolStripItem item in _top.Items) item.TextChanged += delegate { PerformLayout(); };
+            foreach (Control child in _map.Controls) child.TextChanged += delegate { PerformLayout(); };
         }
 
         protected override void OnLayout(LayoutEventArgs e)
