@@ -92,6 +92,9 @@ namespace BelreTo.Standin
         {
             Directory.CreateDirectory(_folder);
             EndPreviousSession();
+            // The made-up farm never changes: each native layer's two files are encoded once here (about a second
+            // each), so that a layer request inside the 250 ms loop only copies them and telemetry keeps its pace.
+            foreach (LayerSpec layer in _layers.Where(x => x.Native != null)) _nativeFiles[layer.Id] = NativeFiles(layer.Id);
             _imageFilename = Path.GetFullPath(Path.Combine(_folder, "standin_overview.png"));
             WriteBytes("standin_overview.png", Formats.Png(1024, 1024, DrawOverview(1024)));
             Write("session_state.xml", State("active"));
@@ -337,7 +340,7 @@ namespace BelreTo.Standin
             long sequence = ++_rasterSequence;
             bool pf = layer.Id == "PF_NITROGEN";
             string extension = pf ? ".grle" : ".gdm", valueFile = "native_value_" + slot + extension, otherFile = (pf ? "native_cover_" : "native_aux_") + slot + extension;
-            byte[][] files = NativeFiles(layer.Id);
+            byte[][] files = _nativeFiles[layer.Id];
             WriteBytes(valueFile, files[0]);
             WriteBytes(otherFile, files[1]);
             var validation = new StringBuilder();
@@ -358,25 +361,21 @@ namespace BelreTo.Standin
             return "native_layer_" + slot + ".xml sequence " + sequence + (_corrupt ? " (corrupt " + valueFile + ")" : "");
         }
 
-        // The made-up farm never changes, so each layer's two native files are encoded once and only copied on later
-        // requests (the program asks again every few seconds while markers move; encoding takes up to a second).
         private byte[][] NativeFiles(string layerId)
         {
-            if (_nativeFiles.TryGetValue(layerId, out byte[][] files)) return files;
             if (layerId == "PF_NITROGEN")
             {
                 byte[] value = new byte[1024 * 1024], cover = new byte[1024 * 1024];
                 for (int i = 0; i < value.Length; i++) { double u = (i % 1024 + .5) / 1024, v = (i / 1024 + .5) / 1024; value[i] = (byte)NitrogenRaw(u, v); cover[i] = (byte)NitrogenCover(u, v); }
-                files = new[] { Formats.Grle(1024, 1024, value, _corrupt), Formats.Grle(1024, 1024, cover, false) };
+                return new[] { Formats.Grle(1024, 1024, value, _corrupt), Formats.Grle(1024, 1024, cover, false) };
             }
             else
             {
                 uint[] value = new uint[2048 * 2048], ground = new uint[1024 * 1024];
                 for (int i = 0; i < value.Length; i++) value[i] = CropRaw((i % 2048 + .5) / 2048, (i / 2048 + .5) / 2048);
                 for (int i = 0; i < ground.Length; i++) ground[i] = CropGround((i % 1024 + .5) / 1024, (i / 1024 + .5) / 1024);
-                files = new[] { Formats.Gdm(2048, 10, new[] { 5 }, 5, value, _corrupt), Formats.Gdm(1024, 4, new int[0], 0, ground, false) };
+                return new[] { Formats.Gdm(2048, 10, new[] { 5 }, 5, value, _corrupt), Formats.Gdm(1024, 4, new int[0], 0, ground, false) };
             }
-            return _nativeFiles[layerId] = files;
         }
 
         // ---- the made-up farm: two fields, growth, pH, nitrogen and the native maps behind them ----
@@ -490,7 +489,7 @@ namespace BelreTo.Standin
             for (int i = 0; i < pairs.Length; i += 2)
             {
                 object value = pairs[i + 1];
-                string text = value is bool flag ? (flag ? "true" : "false") : value is double number ? number.ToString("0.####", Invariant) : Convert.ToString(value, Invariant);
+                string text = value is bool flag ? (flag ? "true" : "false") : value is double number ? number.ToString("0.########", Invariant) : Convert.ToString(value, Invariant);
                 s.Append(' ').Append(pairs[i]).Append("=\"").Append(SecurityElement.Escape(text)).Append('"');
             }
             return s.Append(close ? "/>" : ">").ToString();
