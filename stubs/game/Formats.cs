@@ -1,7 +1,7 @@
 // Stand-in for Farming Simulator 25 and its Lua mod FS25_BelreTo (part of the game stand-in, see Game.cs):
 // the byte formats the game itself produces and the mod copies into the telemetry folder. The overview image
-// is a plain PNG; the density maps use the GIANTS layouts described in ../../../shared/formats/gdm-grle.md
-// (GRLE §1, GDM "MDF header §2). Nothing here is taken from the game.
+// is a plain PNG; the density maps use the GIANTS layouts (GRLE, GDM with the "MDF header). Nothing here is
+// taken from the game.
 using System;
 using System.Collections.Generic;
 using System.IO;

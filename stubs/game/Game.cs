@@ -1,6 +1,6 @@
 // Stand-in for Farming Simulator 25 and its Lua mod FS25_BelreTo. Neither is part of this project; the program
 // only needs what the mod writes into its telemetry folder (modSettings/BelreTo). This stand-in writes exactly
-// those files, in the formats the program's readers accept (../../../shared/gaps/hosts.md §1): a session moving
+// those files, in the formats the program's readers accept: a session moving
 // every 250 ms through the telemetry_A/B double buffer with its commit file, session_state.xml, a generated map
 // overview, helpers.xml while helper_request.xml asks for it, fields/pois/bales, the layer catalog, and for every
 // new layer_request.xml a text raster, growth deltas, or a native GRLE/GDM export with its manifest.

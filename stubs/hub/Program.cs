@@ -14,8 +14,8 @@ using System.Text.Json.Nodes;
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
 var app = builder.Build();
-int port = int.Parse(builder.Configuration["port"] ?? Environment.GetEnvironmentVariable("HUB_PORT") ?? "8790");
-string pairingCode = (builder.Configuration["code"] ?? Environment.GetEnvironmentVariable("HUB_PAIRING_CODE") ?? Hub.NewCode()).Trim().ToUpperInvariant();
+int port = int.Parse(builder.Configuration["port"] ?? "8790");
+string pairingCode = (builder.Configuration["code"] ?? Hub.NewCode()).Trim().ToUpperInvariant();
 string serverId = "tsrv_" + Hub.Token(9);
 string baseUrl = "http://127.0.0.1:" + port;
 var sources = new ConcurrentDictionary<string, Source>(StringComparer.Ordinal);
@@ -209,7 +209,7 @@ async Task Handle(Source s, WebSocket socket, byte[] data, int frames)
     if (reply != null) await Hub.Send(s, socket, reply);
 }
 
-app.MapGet("/telemetrie/live/{token}", (HttpContext context, string token) =>
+app.MapGet("/telemetrie/live/{token}", (string token) =>
 {
     Source s = ByLiveToken(token);
     if (s == null) return Results.NotFound();
@@ -230,7 +230,7 @@ app.MapGet("/telemetrie/live/{token}", (HttpContext context, string token) =>
             ["layerCatalog"] = Hub.Parse(s.Catalog), ["features"] = Hub.Unpack(s.Features)
         };
     }
-    return context.Request.Headers.Accept.ToString().Contains("text/html") ? Results.Content(Hub.Page(view), "text/html; charset=utf-8") : Hub.Json(view);
+    return Hub.Json(view);
 });
 
 app.MapGet("/telemetrie/live/{token}/overview.png", (string token) =>
@@ -323,43 +323,13 @@ static class Hub
         finally { source.SendLock.Release(); }
     }
 
-    // features travel packed (HubPresentation.PackFeatures); a string is tried as base64 → gzip/deflate → JSON.
+    // features travel packed (HubPresentation.PackFeatures): base64 → gzip → JSON.
     public static JsonNode Unpack(string raw)
     {
         JsonNode node = Parse(raw);
         if (node is not JsonValue value || !value.TryGetValue(out string text)) return node;
-        try
-        {
-            byte[] bytes = Convert.FromBase64String(text);
-            foreach (Func<Stream, Stream> open in new Func<Stream, Stream>[] { s => new GZipStream(s, CompressionMode.Decompress), s => new DeflateStream(s, CompressionMode.Decompress), s => s })
-                try { using var output = new MemoryStream(); using (Stream input = open(new MemoryStream(bytes))) input.CopyTo(output); return JsonNode.Parse(output.ToArray()); } catch (Exception) { }
-        }
-        catch (FormatException) { }
-        try { return JsonNode.Parse(text); } catch (Exception) { return node; }
-    }
-
-    // A viewer's page: overview, the uploaded layer the view shows, and a dot per marker of the live state.
-    public static string Page(JsonObject view)
-    {
-        string Percent(double value) => (value * 100).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "%";
-        var html = new StringBuilder("<!doctype html><meta charset=utf-8><meta http-equiv=refresh content=2><title>WelriNex Hub</title><body style=\"font-family:sans-serif;background:#1d2320;color:#e8efe9\">");
-        html.Append("<h2>").Append(System.Net.WebUtility.HtmlEncode(Str(view, "name"))).Append((bool)view["online"] ? " · online" : " · offline").Append("</h2><div style=\"position:relative;width:720px;height:720px;background:#333\">");
-        if (view["overview"] != null) html.Append("<img src=\"").Append(view["overview"]).Append("\" style=\"width:100%;height:100%\">");
-        string layerId = Str(view["presentation"], "layerId");
-        foreach (JsonNode layer in view["layers"].AsArray())
-        {
-            string[] b = (Str(layer, "bounds") ?? "").Split(',');
-            if (Str(layer, "id") == layerId && b.Length == 4 && b.All(x => double.TryParse(x, System.Globalization.CultureInfo.InvariantCulture, out _)))
-            {
-                double[] r = b.Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-                html.Append($"<img src=\"{Str(layer, "image")}\" style=\"position:absolute;left:{Percent(r[0])};top:{Percent(r[1])};width:{Percent(r[2])};height:{Percent(r[3])};opacity:.7\">");
-            }
-        }
-        foreach (string group in new[] { "players", "vehicles" })
-            if (view["state"]?[group] is JsonArray markers)
-                foreach (JsonNode marker in markers)
-                    if (marker is JsonObject m && m["u"] is JsonValue u && m["v"] is JsonValue v)
-                        html.Append($"<div title=\"{group}\" style=\"position:absolute;left:{Percent((double)u)};top:{Percent((double)v)};width:10px;height:10px;margin:-5px;border-radius:5px;background:{(group == "players" ? "#ffd54a" : "#5ad1ff")}\"></div>");
-        return html.Append("</div><pre>").Append(System.Net.WebUtility.HtmlEncode(view.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }))).Append("</pre>").ToString();
+        using var output = new MemoryStream();
+        using (var input = new GZipStream(new MemoryStream(Convert.FromBase64String(text)), CompressionMode.Decompress)) input.CopyTo(output);
+        return JsonNode.Parse(output.ToArray());
     }
 }
