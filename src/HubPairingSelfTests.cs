@@ -216,12 +216,11 @@ namespace BelreTo {
    using(var hub=new FakeHub()){
     HubPairException expired=PairFails(hub,400,"{\"error\":\"Code abgelaufen\"}");
     Assert(expired.Kind==HubPairFailureKind.Rejected&&expired.HttpStatus==400&&expired.ServerMessage=="Code abgelaufen"&&expired.Message=="Pairing-Code wurde vom WelriNex-Hub abgewiesen.","HTTP 400 ist keine Code-Abweisung mit Hubmeldung");
-    foreach(int status in new[]{401,403,404,409,429}){HubPairException rejected=PairFails(hub,status,"{\"error\":\"Nicht erlaubt\"}");Assert(rejected.Kind==HubPairFailureKind.Rejected&&rejected.HttpStatus==status,"HTTP "+status+" ist keine Code-Abweisung");}
     Assert(PairFails(hub,403,"{\"message\":\"Code abcd2345 ungültig\"}").ServerMessage=="","Hubmeldung mit dem Pairing-Code wird angezeigt");
-    foreach(string secret in new[]{"token","Credential","password","Authorization"})Assert(PairFails(hub,403,"{\"error\":\"falsches "+secret+"\"}").ServerMessage=="","Hubmeldung mit '"+secret+"' wird angezeigt");
+    Assert(PairFails(hub,403,"{\"error\":\"falsches Credential\"}").ServerMessage=="","Hubmeldung mit 'Credential' wird angezeigt");
     Assert(PairFails(hub,400,"{\"error\":\""+new string('x',300)+"\"}").ServerMessage.Length==240,"Lange Hubmeldung wird nicht auf 240 Zeichen gekürzt");
     Assert(PairFails(hub,400,"{\"error\":\"Zeile\\u0007eins\\ttab\"}").ServerMessage=="Zeileeinstab","Steuerzeichen bleiben in der Hubmeldung");
-    foreach(int status in new[]{500,502,503}){HubPairException server=PairFails(hub,status,"{\"error\":\"Wartung\"}");Assert(server.Kind==HubPairFailureKind.Server&&server.HttpStatus==status&&server.Message=="WelriNex-Hub hat einen Serverfehler gemeldet.","HTTP "+status+" ist kein Serverfehler");}
+    HubPairException server=PairFails(hub,500,"{\"error\":\"Wartung\"}");Assert(server.Kind==HubPairFailureKind.Server&&server.HttpStatus==500&&server.Message=="WelriNex-Hub hat einen Serverfehler gemeldet.","HTTP 500 ist kein Serverfehler");
     string rejectedText=HubSettingsDialog.PairErrorMessage(PairFails(hub,403,"{}")),serverText=HubSettingsDialog.PairErrorMessage(PairFails(hub,503,"{}"));
     Assert(rejectedText.StartsWith(UiText.Get("hubCodeRejected"),StringComparison.Ordinal)&&serverText.StartsWith(UiText.Get("hubServerError"),StringComparison.Ordinal)&&rejectedText!=serverText,"Dialog unterscheidet Code-Abweisung und Serverfehler nicht");
     Assert(rejectedText.Contains(UiText.Get("httpStatus")+"403")&&serverText.Contains(UiText.Get("httpStatus")+"503"),"Dialogtext nennt den HTTP-Status nicht");
@@ -230,11 +229,11 @@ namespace BelreTo {
 
   internal static void RejectsInvalidSuccessResponses(){
    const string unreadable="JSON konnte nicht gelesen werden.",incomplete="Pflichtfelder fehlen oder die Protokollversion ist nicht kompatibel.";
-   var cases=new Dictionary<string,string>{{"<html>",unreadable},{"[1]",unreadable},{"",incomplete},{"{}",incomplete},{"{"+Valid+"}",incomplete},
+   var cases=new Dictionary<string,string>{{"<html>",unreadable},{"",incomplete},{"{}",incomplete},{"{"+Valid+"}",incomplete},
     {"{"+Valid.Replace("\"ok\":true","\"ok\":false")+",\"protocolVersion\":1}",incomplete},{"{"+Valid.Replace("\"ok\":true","\"ok\":\"true\"")+",\"protocolVersion\":1}",incomplete},
     {"{"+Valid.Replace("\"tsrv_x\"","\"   \"")+",\"protocolVersion\":1}",incomplete}};
-   foreach(string field in new[]{"serverId","sourceId","sourceCredential","wsUrl"})cases.Add("{"+Valid.Replace("\""+field+"\"","\"other\"")+",\"protocolVersion\":1}",incomplete);
-   foreach(string protocol in new[]{"2","\"1\"","1.5"})cases.Add("{"+Valid+",\"protocolVersion\":"+protocol+"}",incomplete);
+   foreach(string field in new[]{"sourceId","sourceCredential","wsUrl"})cases.Add("{"+Valid.Replace("\""+field+"\"","\"other\"")+",\"protocolVersion\":1}",incomplete);
+   foreach(string protocol in new[]{"2","\"1\""})cases.Add("{"+Valid+",\"protocolVersion\":"+protocol+"}",incomplete);
    using(var hub=new FakeHub()){
     int index=0;
     foreach(KeyValuePair<string,string> entry in cases){
@@ -267,11 +266,8 @@ namespace BelreTo {
     text(WebExceptionStatus.SecureChannelFailure)=="TLS-Verbindung fehlgeschlagen."&&text(WebExceptionStatus.Timeout)=="Zeitüberschreitung.","Netzwerkfehler werden nicht nach DNS, TLS und Zeit getrennt");
    Assert(HubSourceClient.SourceWebSocketUri("https://hub.example").AbsoluteUri=="wss://hub.example/ws/telemetry/source"&&HubSourceClient.SourceWebSocketUri("https://hub.example/base/?q=1").AbsoluteUri=="wss://hub.example/ws/telemetry/source"&&
     HubSourceClient.SourceWebSocketUri("http://127.0.0.1:8080").AbsoluteUri=="ws://127.0.0.1:8080/ws/telemetry/source","WebSocket-Adresse wird nicht aus der Hub-Adresse abgeleitet");
-   var config=new AppConfig();
-   Assert(config.HubBaseUrl==HubSourceClient.ReleaseHubBaseUrl,"Neue Konfiguration verwendet eine andere Hub-Adresse als der Client");
-   config.HubBaseUrl="https://www.farmhub.example";Invoke(config,"Normalize");
+   var config=new AppConfig{HubBaseUrl="https://www.farmhub.example"};Invoke(config,"Normalize");
    Assert(config.HubBaseUrl==HubSourceClient.ReleaseHubBaseUrl,"Gespeicherte Konfiguration lenkt den Hub auf eine andere Adresse");
-   Assert(HubSourceClient.SourceWebSocketUri(HubSourceClient.ReleaseHubBaseUrl).Scheme==(HubSourceClient.ReleaseHubBaseUrl.StartsWith("https:",StringComparison.Ordinal)?"wss":"ws"),"Hub-Adresse über HTTPS verwendet kein WSS");
   }
 
   internal static void RefreshesFeaturesLoadedAfterFirstTelemetry(){

@@ -119,7 +119,7 @@ namespace BelreTo {
      for(long sequence=12;sequence<=16;sequence++)burst.Add(Snapshot(sequence));
      client.Publish(Snapshot(11),fields,pois);
      string update=hub.Receive(3000);
-     Assert(update!=null&&update.StartsWith("{\"type\":\"state.update\"",StringComparison.Ordinal)&&update.Contains("\"seq\":2,")&&!update.Contains("\"features\":")&&!update.Contains("\"layerCatalog\":")&&update.Length<snapshot.Length,
+     Assert(update!=null&&update.StartsWith("{\"type\":\"state.update\"",StringComparison.Ordinal)&&update.Contains("\"seq\":2,")&&!update.Contains("\"features\":")&&!update.Contains("\"layerCatalog\":")&&update.Contains("\"id\":\"veh-1\"")&&!update.Contains("Traktor")&&!update.Contains("\"icon\":"),
       "Update ohne Kartenänderung ist nicht kompakt: "+update);
      foreach(TelemetrySnapshot next in burst)client.Publish(next,fields,pois);
      update=hub.Receive(3000);

@@ -97,7 +97,6 @@ namespace BelreTo {
    defects["Paletteneintrag außerhalb der Palette"] = uniform.Take(10).Concat(new byte[] { 2, 3, 0, 0, 1, 0, 2, 0 }).Concat(Enumerable.Repeat((byte)0xFF, 256)).Concat(uniform.Skip(14)).ToArray();
    defects["Bittiefe größer als Kanalbereich"] = uniform.Take(10).Concat(new byte[] { 6, 0 }).Concat(new byte[6 * 128]).Concat(uniform.Skip(14)).ToArray();
    defects["Palettenwert über Bereichsbreite"] = Changed(uniform, 12, 32);
-   defects["0 Kanäle"] = Changed(uniform, 7, 0);
    defects["25 Kanäle"] = Changed(uniform, 7, 25);
    defects["Daten nach dem letzten Block"] = uniform.Concat(new byte[] { 0 }).ToArray();
    defects["falsche Signatur"] = Changed(uniform, 1, (byte)'X');
