@@ -19,13 +19,15 @@ namespace BelreTo {
     try{while(true){limiter.Wait(Chunk,token,live);Interlocked.Add(ref granted[slot],Chunk);}}catch(OperationCanceledException){}
    },TaskCreationOptions.LongRunning);
   }
-  static long Measure(HubUploadLimiter limiter,int milliseconds,params bool[] live){
+  static long Measure(HubUploadLimiter limiter,int milliseconds,out double seconds,params bool[] live){
    var granted=new long[live.Length];
    var waiters=new List<Task>();
+   var elapsed=Stopwatch.StartNew();
    using(var window=new CancellationTokenSource(milliseconds)){
     for(int i=0;i<live.Length;i++)waiters.Add(Drain(limiter,live[i],window.Token,granted,i));
     Task.WaitAll(waiters.ToArray());
    }
+   seconds=elapsed.Elapsed.TotalSeconds;
    long total=0;
    foreach(long bytes in granted){Assert(bytes>0,"Ein Upload-Teilnehmer erhält kein Budget");total+=bytes;}
    return total;
@@ -34,8 +36,9 @@ namespace BelreTo {
   internal static void SharedBudgetAndCancellation(){
    const int rate=HubUploadLimiter.BytesPerSecond;
    var limiter=new HubUploadLimiter();
-   long alone=Measure(limiter,1000,false),shared=Measure(limiter,1000,false,true);
-   Assert(alone<=rate+2*Chunk&&shared<=rate+2*Chunk,"Upload-Budget überschritten: allein "+alone+" B, gemeinsam "+shared+" B in 1 s");
+   double aloneSeconds,sharedSeconds;
+   long alone=Measure(limiter,1000,out aloneSeconds,false),shared=Measure(limiter,1000,out sharedSeconds,false,true);
+   Assert(alone<=rate*aloneSeconds+2*Chunk&&shared<=rate*sharedSeconds+2*Chunk,"Upload-Budget überschritten: allein "+alone+" B in "+aloneSeconds+" s, gemeinsam "+shared+" B in "+sharedSeconds+" s");
    Assert(alone>=rate/2&&shared>=rate/2,"Upload-Budget wird nicht ausgeschöpft: allein "+alone+" B, gemeinsam "+shared+" B in 1 s");
 
    var images=new long[2];
@@ -44,7 +47,7 @@ namespace BelreTo {
     using(limiter.PrioritizeLiveMessage()){
      Task blocked=Drain(limiter,false,first.Token,images,0);
      waiting=Drain(limiter,false,second.Token,images,1);
-     long live=Measure(limiter,600,true);
+     long live=Measure(limiter,600,out aloneSeconds,true);
      Assert(live>=rate/3&&Interlocked.Read(ref images[0])+Interlocked.Read(ref images[1])==0,"Bild-Upload erhält Budget, während eine Livenachricht Vorrang hat");
      first.Cancel();
      Assert(blocked.Wait(300)&&images[0]==0,"Abbruch löst einen wartenden Upload nicht sofort");
