@@ -102,6 +102,16 @@ namespace BelreTo
             }
         }
 
+        internal static void Performance(string temporary)
+        {
+            string report = Path.Combine(temporary, "lan-performance.txt");
+            int exitCode = LanViewerPerformance.Run(report);
+            string[] lines = File.ReadAllLines(report, Encoding.UTF8);
+            string result = lines[lines.Length - 1];
+            Assert(exitCode == 0 && result.StartsWith("Ergebnis: ", StringComparison.Ordinal) && result.EndsWith(" Anfragen, 0 Fehler", StringComparison.Ordinal) && !result.StartsWith("Ergebnis: 0 ", StringComparison.Ordinal),
+                "LAN-Performance meldet Fehler (Exitcode " + exitCode + "): " + (Array.Find(lines, line => line.StartsWith("[FEHLER] ", StringComparison.Ordinal)) ?? result));
+        }
+
         private static EventConnection OpenEvents(string address, string token)
         {
             var request = (HttpWebRequest)WebRequest.Create(address + "/events?token=" + token);

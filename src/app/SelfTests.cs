@@ -126,6 +126,7 @@ namespace BelreTo
                     LayerSelfTests.DeltaProtocol);
                 Test("LAN-Browser: minimiertes Protokoll, Zugriffscode, SSE-Clients und sauberer Stop",
                     LanViewerSelfTests.ProtocolAndServer);
+                Test("LAN-Performance: Bericht ohne fehlgeschlagene Anfrage", () => LanViewerSelfTests.Performance(temporary));
                 Test("Native PF-Doppelbuffer: Decoder, Kanalmaske und Cover-Klassen", () =>
                     LayerSelfTests.NativePfProtocol(temporary));
                 Test("Native Vanilla-Raster: GDM, Fruchtzustand, Feldmaske und Spiel-Stichproben", () =>
