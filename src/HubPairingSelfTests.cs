@@ -13,11 +13,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using static BelreTo.LayerSelfTests;
 
 namespace BelreTo {
- // Stands in for the WelriNex Hub inside the self-tests: a loopback-only HTTP/WebSocket responder that records every
- // request and answers from the test's handler. While it runs, the environment proxy is off and the UI language is German.
+ // Ersetzt den WelriNex-Hub in den Selbsttests: HTTP/WebSocket-Gegenstelle nur auf Loopback, die jede Anfrage aufzeichnet
+ // und über den Handler des Tests antwortet. Solange sie läuft, ist der Umgebungsproxy aus und die Oberfläche deutsch.
  internal sealed class FakeHub:IDisposable{
   internal sealed class Request{
    public string Method,Path;
@@ -104,7 +103,7 @@ namespace BelreTo {
    for(int i=1;i<lines.Length;i++){int colon=lines[i].IndexOf(':');if(colon>0)request.Headers[lines[i].Substring(0,colon).Trim()]=lines[i].Substring(colon+1).Trim();}
    return request;
   }
-  // Answers the upgrade, then reassembles the client's masked (and fragmented) text frames into messages.
+  // Beantwortet das Upgrade und setzt danach die maskierten (auch fragmentierten) Textframes des Clients zu Nachrichten zusammen.
   void RunWebSocket(Stream stream,Request request){
    string accept,protocol=request.Header("Sec-WebSocket-Protocol");
    using(SHA1 sha=SHA1.Create())accept=Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(request.Header("Sec-WebSocket-Key")+"258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
@@ -146,7 +145,7 @@ namespace BelreTo {
   const string PairPath="/api/v1/telemetry/source/pair",LivePath="/api/v1/telemetry/source/live-link";
   const string Valid="\"ok\":true,\"serverId\":\"tsrv_x\",\"sourceId\":\"tsrc_x\",\"sourceCredential\":\"synthetic\",\"wsUrl\":\"wss://hub.example/ws\"";
   static void Assert(bool condition,string message){if(!condition)throw new InvalidOperationException(message);}
-  internal static object Captured(HubSourceClient client,string member){object data=Invoke(client,"Capture");return data==null?null:data.GetType().GetField(member).GetValue(data);}
+  internal static object Captured(HubSourceClient client,string member){object data=LayerSelfTests.Invoke(client,"Capture");return data==null?null:data.GetType().GetField(member).GetValue(data);}
   internal static AppConfig PairedConfig(FakeHub hub,string serverId,string credential){
    var config=new AppConfig{HubEnabled=true,HubServerId=serverId,HubSourceId="tsrc_"+serverId.Substring(5),HubServerName="Testhof",HubSourceKind="app",HubBaseUrl=hub.BaseUrl};
    config.SetHubSourceCredential(credential);
@@ -266,14 +265,14 @@ namespace BelreTo {
     text(WebExceptionStatus.SecureChannelFailure)=="TLS-Verbindung fehlgeschlagen."&&text(WebExceptionStatus.Timeout)=="Zeitüberschreitung.","Netzwerkfehler werden nicht nach DNS, TLS und Zeit getrennt");
    Assert(HubSourceClient.SourceWebSocketUri("https://hub.example").AbsoluteUri=="wss://hub.example/ws/telemetry/source"&&HubSourceClient.SourceWebSocketUri("https://hub.example/base/?q=1").AbsoluteUri=="wss://hub.example/ws/telemetry/source"&&
     HubSourceClient.SourceWebSocketUri("http://127.0.0.1:8080").AbsoluteUri=="ws://127.0.0.1:8080/ws/telemetry/source","WebSocket-Adresse wird nicht aus der Hub-Adresse abgeleitet");
-   var config=new AppConfig{HubBaseUrl="https://www.farmhub.example"};Invoke(config,"Normalize");
+   var config=new AppConfig{HubBaseUrl="https://www.farmhub.example"};LayerSelfTests.Invoke(config,"Normalize");
    Assert(config.HubBaseUrl==HubSourceClient.ReleaseHubBaseUrl,"Gespeicherte Konfiguration lenkt den Hub auf eine andere Adresse");
   }
 
   internal static void RefreshesFeaturesLoadedAfterFirstTelemetry(){
-   TelemetrySnapshot snapshot=Snapshot(10);
-   Func<HubSourceClient,string> features=client=>(string)Field(client,"_featuresJson");
-   Func<HubSourceClient,long> change=client=>(long)Field(client,"_changeSequence");
+   TelemetrySnapshot snapshot=LayerSelfTests.Snapshot(10);
+   Func<HubSourceClient,string> features=client=>(string)LayerSelfTests.Field(client,"_featuresJson");
+   Func<HubSourceClient,long> change=client=>(long)LayerSelfTests.Field(client,"_changeSequence");
    using(var client=new HubSourceClient(new AppConfig())){
     client.Publish(snapshot,null,null);
     Assert(!features(client).Contains("\"number\":\"82\""),"Features enthalten Felder, bevor fields.xml geladen ist");
@@ -297,10 +296,10 @@ namespace BelreTo {
     client.Publish(snapshot,fields,pois,bales);
     Assert(features(client).Contains("Strohballen")&&change(client)>before,"Später geladene Ballen fehlen");
     client.SetLayerCatalog(Catalog("Wachstum"));
-    Assert(Field(client,"_featureKey")==null,"Neuer Layerkatalog setzt den Feature-Stand nicht zurück");
+    Assert(LayerSelfTests.Field(client,"_featureKey")==null,"Neuer Layerkatalog setzt den Feature-Stand nicht zurück");
     before=change(client);
     client.Publish(snapshot,fields,pois,bales);
-    Assert(Field(client,"_featureKey")!=null&&change(client)>before&&((string)Captured(client,"LayerCatalog")).Contains("\"title\":\"Wachstum\""),"Nach neuem Layerkatalog werden die Features nicht neu aufgebaut");
+    Assert(LayerSelfTests.Field(client,"_featureKey")!=null&&change(client)>before&&((string)Captured(client,"LayerCatalog")).Contains("\"title\":\"Wachstum\""),"Nach neuem Layerkatalog werden die Features nicht neu aufgebaut");
    }
   }
 
@@ -308,9 +307,9 @@ namespace BelreTo {
    using(var hub=new FakeHub()){
     hub.Handler=request=>request.Path==LivePath?Live("tsrv_w"):new FakeHub.Reply(204,"");
     using(var client=new HubSourceClient(PairedConfig(hub,"tsrv_w","wait-credential"))){
-     Assert(Invoke(client,"Capture")==null,"Neuer Client hat schon Snapshot-Nutzdaten");
+     Assert(LayerSelfTests.Invoke(client,"Capture")==null,"Neuer Client hat schon Snapshot-Nutzdaten");
      client.SetTelemetryStale(true);client.SetTelemetryStale(false);
-     Assert(Invoke(client,"Capture")==null,"Veraltet-Markierung erzeugt ohne Spiel Nutzdaten");
+     Assert(LayerSelfTests.Invoke(client,"Capture")==null,"Veraltet-Markierung erzeugt ohne Spiel Nutzdaten");
      client.Start();
      string first=hub.Receive(8000);
      Assert(first!=null&&first.StartsWith("{\"type\":\"source.idle\",\"protocol\":1,\"runtimeId\":\"trun_",StringComparison.Ordinal),"Erste Nachricht ohne Spiel ist nicht source.idle: "+first);
@@ -318,13 +317,13 @@ namespace BelreTo {
      FakeHub.Request upgrade=hub.RequestsTo("/ws/telemetry/source")[0];
      Assert(upgrade.Header("Authorization")=="Bearer wait-credential"&&(upgrade.Header("Sec-WebSocket-Protocol")??"").Contains("wf-telemetry-v1"),"WebSocket meldet sich nicht mit Credential und Unterprotokoll an");
      hub.Send("{\"type\":\"hub.ready\"}");
-     Assert(Pump(()=>client.Status=="Gekoppelt · warte auf Telemetrie",3),"Status nach hub.ready ohne Spiel falsch: "+client.Status);
+     Assert(LayerSelfTests.Pump(()=>client.Status=="Gekoppelt · warte auf Telemetrie",3),"Status nach hub.ready ohne Spiel falsch: "+client.Status);
      Assert(hub.Receive(1000)==null,"Ohne Spiel werden weitere Nachrichten gesendet");
-     client.Publish(Snapshot(10),null,null);
-     Assert(Invoke(client,"Capture")!=null&&Captured(client,"Overview")==null,"Telemetrie ohne Übersichtskarte falsch erfasst");
+     client.Publish(LayerSelfTests.Snapshot(10),null,null);
+     Assert(LayerSelfTests.Invoke(client,"Capture")!=null&&Captured(client,"Overview")==null,"Telemetrie ohne Übersichtskarte falsch erfasst");
      Assert(hub.Receive(1500)==null&&client.Status=="Gekoppelt · warte auf Telemetrie","Ohne Übersichtskarte wird ein Snapshot gesendet");
      client.EndSession();
-     Assert(Invoke(client,"Capture")==null&&Field(client,"_stateJson")==null,"Sitzungsende lässt Snapshot-Nutzdaten zurück");
+     Assert(LayerSelfTests.Invoke(client,"Capture")==null&&LayerSelfTests.Field(client,"_stateJson")==null,"Sitzungsende lässt Snapshot-Nutzdaten zurück");
      client.Stop();
      Assert(hub.RequestsTo("/ws/telemetry/source").Count==1&&hub.RequestsTo("/api/v1/telemetry/source/overview/").Count==0,"Ohne Spiel wurde neu verbunden oder eine Karte übertragen");
     }
@@ -350,9 +349,9 @@ namespace BelreTo {
      var address=(TextBox)dialog.Controls.Find("LiveLinkAddress",true)[0];
      var status=(WfStatusChip)dialog.Controls.Find("LiveLinkStatus",true)[0];
      Control create=dialog.Controls.Find("LiveLinkCreate",true)[0],copy=dialog.Controls.Find("LiveLinkCopy",true)[0],open=dialog.Controls.Find("LiveLinkOpen",true)[0],revoke=dialog.Controls.Find("LiveLinkRevoke",true)[0];
-     Invoke(dialog,"UpdateLiveState",created);
+     LayerSelfTests.Invoke(dialog,"UpdateLiveState",created);
      Assert(address.Text==url&&copy.Enabled&&open.Enabled&&revoke.Enabled&&!create.Enabled&&status.Active,"Aktiver Live-Link wird im Dialog nicht zum Kopieren und Widerrufen angeboten");
-     Invoke(dialog,"UpdateLiveState",revoked);
+     LayerSelfTests.Invoke(dialog,"UpdateLiveState",revoked);
      Assert(address.Text==UiText.Get("noLiveLink")&&create.Enabled&&!copy.Enabled&&!revoke.Enabled&&!status.Active,"Widerrufener Live-Link wird im Dialog weiter angeboten");
      foreach(var invalid in new Dictionary<string,string>{{Live("tsrv_fremd").Body,"einer fremden Verbindung"},{"{\"ok\":true,\"active\":true,\"serverId\":\"tsrv_l\"}","ohne URL"},
       {Live("tsrv_l",true).Body.Replace(" https://Hub.Example","ftp://hub.example"),"mit ftp-URL"},{"kein JSON","ohne JSON"}}){
@@ -397,17 +396,17 @@ namespace BelreTo {
       hub.Handler=request=>new FakeHub.Reply(401,"{}");
       int before=hub.Requests.Count;
       client.Start();
-      Assert(Pump(()=>hub.Requests.Count>before,3)&&Pump(()=>client.Status=="Kopplung abgewiesen",1),"Arbeitsschleife zeigt die Abweisung nicht");
+      Assert(LayerSelfTests.Pump(()=>hub.Requests.Count>before,3)&&LayerSelfTests.Pump(()=>client.Status=="Kopplung abgewiesen",1),"Arbeitsschleife zeigt die Abweisung nicht");
       Thread.Sleep(1500);
       List<FakeHub.Request> started=hub.Requests.GetRange(before,hub.Requests.Count-before);
       Assert(started.Count==1&&started[0].Path==LivePath&&started[0].Method=="GET","Abgewiesene Kopplung verbindet weiter oder öffnet den WebSocket");
       client.Stop();
       Assert(client.Status=="Kopplung abgewiesen","Stop überschreibt den Abweisungsstatus");
 
-      Invoke(dialog,"UpdateState",client.Status);
+      LayerSelfTests.Invoke(dialog,"UpdateState",client.Status);
       var chip=(WfStatusChip)dialog.Controls.Find("HubStatusChip",true)[0];
-      var connect=(Button)Field(dialog,"_connect");
-      var disconnect=(Button)Field(dialog,"_disconnect");
+      var connect=(Button)LayerSelfTests.Field(dialog,"_connect");
+      var disconnect=(Button)LayerSelfTests.Field(dialog,"_disconnect");
       Control code=dialog.Controls.Find("PairingCode",true)[0],name=dialog.Controls.Find("PairingName",true)[0],create=dialog.Controls.Find("LiveLinkCreate",true)[0];
       Assert(chip.Text==UiText.Get("pairingRejected")&&!chip.Active,"Dialog zeigt die abgewiesene Kopplung nicht an");
       Assert(code.Enabled&&name.Enabled&&connect.Enabled&&connect.Text==UiText.Get("pairAgain")&&disconnect.Enabled&&!create.Enabled,"Dialog bietet nach Abweisung kein erneutes Pairing an");
@@ -419,7 +418,7 @@ namespace BelreTo {
        "Neue Kopplung bleibt als abgewiesen markiert");
       client.GetLiveLink();
       Assert(hub.Requests[hub.Requests.Count-1].Header("Authorization")=="Bearer new-credential"&&!client.CredentialRejected,"Live-Link verwendet nicht die neue Kopplung");
-      Invoke(dialog,"UpdateState","Gekoppelt");
+      LayerSelfTests.Invoke(dialog,"UpdateState","Gekoppelt");
       Assert(chip.Text==UiText.Get("paired")&&chip.Active&&connect.Text==UiText.Get("reconnect")&&!code.Enabled&&create.Enabled,"Dialog zeigt die erneuerte Kopplung nicht an");
      }
     }

@@ -5,15 +5,13 @@ using System.Drawing;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using static BelreTo.HubPairingSelfTests;
-using static BelreTo.LayerSelfTests;
 
 namespace BelreTo {
  internal static class HubUploadSelfTests {
   const string LayerPath="/api/v1/telemetry/source/layers/";
   const int Chunk=2048;
   static void Assert(bool condition,string message){if(!condition)throw new InvalidOperationException(message);}
-  // One waiter takes 2048-byte blocks until its token ends and counts the granted bytes in granted[slot].
+  // Ein Wartender holt 2048-Byte-Blöcke, bis sein Token endet, und zählt die gewährten Bytes in granted[slot].
   static Task Drain(HubUploadLimiter limiter,bool live,CancellationToken token,long[] granted,int slot){
    return Task.Factory.StartNew(()=>{
     try{while(true){limiter.Wait(Chunk,token,live);Interlocked.Add(ref granted[slot],Chunk);}}catch(OperationCanceledException){}
@@ -52,7 +50,7 @@ namespace BelreTo {
      first.Cancel();
      Assert(blocked.Wait(300)&&images[0]==0,"Abbruch löst einen wartenden Upload nicht sofort");
     }
-    Assert(Pump(()=>Interlocked.Read(ref images[1])>0,1),"Bild-Upload läuft nach dem Livevorrang nicht weiter");
+    Assert(LayerSelfTests.Pump(()=>Interlocked.Read(ref images[1])>0,1),"Bild-Upload läuft nach dem Livevorrang nicht weiter");
     second.Cancel();waiting.Wait(1000);
     var cancelled=Stopwatch.StartNew();
     bool thrown=false;
@@ -65,24 +63,24 @@ namespace BelreTo {
    Assert(idle.ElapsedMilliseconds>=9*Chunk*1000d/rate*.9,"Nach Leerlauf wird ein Burst erlaubt: "+idle.ElapsedMilliseconds+" ms für 20 KiB");
 
    using(var hub=new FakeHub()){
-    hub.Handler=request=>request.Path.StartsWith(LayerPath,StringComparison.Ordinal)?new FakeHub.Reply(204,""):Live("tsrv_u");
+    hub.Handler=request=>request.Path.StartsWith(LayerPath,StringComparison.Ordinal)?new FakeHub.Reply(204,""):HubPairingSelfTests.Live("tsrv_u");
     var png=new byte[240000];
     new Random(7).NextBytes(png);
-    using(var client=new HubSourceClient(PairedConfig(hub,"tsrv_u","upload-credential"))){
-     client.Publish(Snapshot(10),null,null);
+    using(var client=new HubSourceClient(HubPairingSelfTests.PairedConfig(hub,"tsrv_u","upload-credential"))){
+     client.Publish(LayerSelfTests.Snapshot(10),null,null);
      client.Start();
      client.SetLayerImage("test-session","VANILLA_GROWTH",5,new RectangleF(0,0,1,1),png);
-     Assert(Pump(()=>hub.RequestsTo(LayerPath).Count==1&&hub.RequestsTo(LayerPath)[0].Received>0,5),"Layer-Upload beginnt nicht");
+     Assert(LayerSelfTests.Pump(()=>hub.RequestsTo(LayerPath).Count==1&&hub.RequestsTo(LayerPath)[0].Received>0,5),"Layer-Upload beginnt nicht");
      FakeHub.Request upload=hub.RequestsTo(LayerPath)[0];
      Assert(upload.Method=="PUT"&&upload.Path==LayerPath+"VANILLA_GROWTH?sessionId=test-session&revision=5&bounds=0%2C0%2C1%2C1"&&upload.Header("Authorization")=="Bearer upload-credential"&&
       upload.Header("Content-Type")=="image/png"&&upload.Expected==png.Length,"Layer-Upload mit falscher Adresse, Credential oder Länge");
      client.Stop();
-     Assert(Pump(()=>upload.Dropped,3)&&upload.Received<png.Length,"Stop bricht den laufenden Layer-Upload nicht ab");
-     var uploaded=(Dictionary<string,long>)Field(client,"_uploadedLayerRevisions");
-     Assert(Pump(()=>{lock(Field(client,"_sync"))return !uploaded.ContainsKey("VANILLA_GROWTH");},2),"Abgebrochener Layer gilt weiter als übertragen");
+     Assert(LayerSelfTests.Pump(()=>upload.Dropped,3)&&upload.Received<png.Length,"Stop bricht den laufenden Layer-Upload nicht ab");
+     var uploaded=(Dictionary<string,long>)LayerSelfTests.Field(client,"_uploadedLayerRevisions");
+     Assert(LayerSelfTests.Pump(()=>{lock(LayerSelfTests.Field(client,"_sync"))return !uploaded.ContainsKey("VANILLA_GROWTH");},2),"Abgebrochener Layer gilt weiter als übertragen");
      client.Start();
      client.SetLayerImage("test-session","VANILLA_GROWTH",5,new RectangleF(0,0,1,1),png);
-     Assert(Pump(()=>hub.RequestsTo(LayerPath).Count==2&&hub.RequestsTo(LayerPath)[1].Received>0,5),"Abgebrochener Layer wird nicht erneut übertragen");
+     Assert(LayerSelfTests.Pump(()=>hub.RequestsTo(LayerPath).Count==2&&hub.RequestsTo(LayerPath)[1].Received>0,5),"Abgebrochener Layer wird nicht erneut übertragen");
      upload=hub.RequestsTo(LayerPath)[1];
      client.EndSession();
      Thread.Sleep(300);
@@ -96,16 +94,16 @@ namespace BelreTo {
 
   internal static void FeaturesOnlyWhenNeeded(){
    using(var hub=new FakeHub()){
-    hub.Handler=request=>request.Path.Contains("/overview/")?new FakeHub.Reply(204,""):Live("tsrv_f");
-    byte[] png=Png();
-    PoiSnapshot pois=Pois();
-    FieldSnapshot fields=Fields("testMap","test-session",1,"82");
+    hub.Handler=request=>request.Path.Contains("/overview/")?new FakeHub.Reply(204,""):HubPairingSelfTests.Live("tsrv_f");
+    byte[] png=HubPairingSelfTests.Png();
+    PoiSnapshot pois=HubPairingSelfTests.Pois();
+    FieldSnapshot fields=HubPairingSelfTests.Fields("testMap","test-session",1,"82");
     string revision;
     using(SHA256 sha=SHA256.Create())revision="sha256:"+BitConverter.ToString(sha.ComputeHash(png)).Replace("-","").ToLowerInvariant();
-    using(var client=new HubSourceClient(PairedConfig(hub,"tsrv_f","features-credential"))){
-     client.Publish(Snapshot(10),fields,pois);
+    using(var client=new HubSourceClient(HubPairingSelfTests.PairedConfig(hub,"tsrv_f","features-credential"))){
+     client.Publish(LayerSelfTests.Snapshot(10),fields,pois);
      client.SetOverview(png,"test-session");
-     client.SetLayerCatalog(Catalog("Wachstum"));
+     client.SetLayerCatalog(HubPairingSelfTests.Catalog("Wachstum"));
      client.Start();
      string hello=hub.Receive(8000);
      Assert(hello!=null&&hello.StartsWith("{\"type\":\"source.hello\"",StringComparison.Ordinal)&&hello.Contains("\"overviewRevision\":\""+revision+"\"")&&hello.Contains("\"kind\":\"app\"")&&hello.Contains("\"sessionId\":\"test-session\""),
@@ -117,10 +115,10 @@ namespace BelreTo {
       "Angeforderte Übersichtskarte wird nicht vor dem Anfangsstand übertragen");
      Assert(snapshot!=null&&snapshot.StartsWith("{\"type\":\"state.snapshot\"",StringComparison.Ordinal)&&snapshot.Contains("\"seq\":1,")&&snapshot.Contains("\"features\":")&&snapshot.Contains("\"layerCatalog\":[{")&&snapshot.Contains("\"state\":{"),
       "Anfangsstand ist unvollständig: "+snapshot);
-     Assert(Pump(()=>client.Status=="Online",2),"Client ist nach dem Anfangsstand nicht online");
+     Assert(LayerSelfTests.Pump(()=>client.Status=="Online",2),"Client ist nach dem Anfangsstand nicht online");
      var burst=new List<TelemetrySnapshot>();
-     for(long sequence=12;sequence<=16;sequence++)burst.Add(Snapshot(sequence));
-     client.Publish(Snapshot(11),fields,pois);
+     for(long sequence=12;sequence<=16;sequence++)burst.Add(LayerSelfTests.Snapshot(sequence));
+     client.Publish(LayerSelfTests.Snapshot(11),fields,pois);
      string update=hub.Receive(3000);
      Assert(update!=null&&update.StartsWith("{\"type\":\"state.update\"",StringComparison.Ordinal)&&update.Contains("\"seq\":2,")&&!update.Contains("\"features\":")&&!update.Contains("\"layerCatalog\":")&&update.Contains("\"id\":\"veh-1\"")&&!update.Contains("Traktor")&&!update.Contains("\"icon\":"),
       "Update ohne Kartenänderung ist nicht kompakt: "+update);
@@ -128,10 +126,10 @@ namespace BelreTo {
      update=hub.Receive(3000);
      Assert(update!=null&&update.Contains("\"seq\":3,")&&update.Contains("\"sequence\":16"),"Schnelle Telemetrie wird nicht zu einem Update zusammengefasst: "+update);
      Assert(hub.Receive(600)==null,"Ohne Änderung werden weitere Updates gesendet");
-     client.Publish(Snapshot(17),Fields("testMap","test-session",2,"83"),pois);
+     client.Publish(LayerSelfTests.Snapshot(17),HubPairingSelfTests.Fields("testMap","test-session",2,"83"),pois);
      update=hub.Receive(3000);
      Assert(update!=null&&update.Contains("\"seq\":4,")&&update.Contains("\"features\":")&&update.Contains("\"layerCatalog\":"),"Geänderte Felder erreichen den Hub nicht: "+update);
-     client.SetLayerCatalog(Catalog("Wachstum neu"));
+     client.SetLayerCatalog(HubPairingSelfTests.Catalog("Wachstum neu"));
      update=hub.Receive(3000);
      Assert(update!=null&&update.Contains("\"seq\":5,")&&update.Contains("\"title\":\"Wachstum neu\"")&&update.Contains("\"features\":"),"Geänderter Layerkatalog erreicht den Hub nicht: "+update);
      client.Stop();

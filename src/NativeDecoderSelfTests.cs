@@ -8,7 +8,7 @@ namespace BelreTo {
  internal static class NativeDecoderSelfTests {
   static void Assert(bool condition, string message) { if (!condition) throw new InvalidOperationException(message); }
 
-  // GDM nach gdm-grle.md §2: Kopf, Bereichsgrenzen, je Chunk und Bereich ein Block.
+  // GDM: Kopf, Bereichsgrenzen, je Chunk und Bereich ein Block.
   // Einheitlich bei einem Wert, Palette (1/2 Bit) bei bis zu vier Werten, sonst Rohblock in Bereichsbreite.
   internal static byte[] Gdm(bool quoted, int channels, int[] boundaries, int typeIndex, Func<int, int, uint> value) {
    var bytes = new List<byte>(quoted
@@ -35,7 +35,7 @@ namespace BelreTo {
    return bytes.ToArray();
   }
 
-  // GRLE nach gdm-grle.md §1: 21-Byte-Kopf, Läufe über Zeilenenden hinweg.
+  // GRLE: 21-Byte-Kopf, Läufe über Zeilenenden hinweg.
   internal static byte[] Grle(Func<int, int, int> value) {
    var payload = new List<byte>();
    for (int i = 0; i < 1024 * 1024;) {

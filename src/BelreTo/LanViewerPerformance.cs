@@ -102,8 +102,9 @@ namespace BelreTo
                     Stopwatch requestWatch = Stopwatch.StartNew();
                     int status;
                     try { status = Get(port, path + (path.Contains("?") ? "&" : "?") + "token=" + token, out bytes); }
-                    catch (Exception ex) when (ex is IOException || ex is SocketException)
+                    catch (Exception ex)
                     {
+                        if (!(ex is IOException || ex is SocketException)) throw;
                         lock (failures) failures.Add(route + " unbeantwortet: " + ex.Message);
                         return 0;
                     }

@@ -55,10 +55,10 @@ namespace BelreTo
                     Bitmap bitmap = Decode(data);
                     return new LoadedMapImage(NormalizeGameRenderedPda(bitmap, Path.GetFileName(source)), source);
                 }
-                catch (Exception error) when (error is InvalidDataException || error is NotSupportedException || error is IOException ||
-                                              error is ArgumentException || error is ExternalException || error is UnauthorizedAccessException ||
-                                              error is OverflowException)
+                catch (Exception error)
                 {
+                    if (!(error is InvalidDataException || error is NotSupportedException || error is IOException || error is ArgumentException ||
+                          error is ExternalException || error is UnauthorizedAccessException || error is OverflowException)) throw;
                     anyFound = anyFound || !(error is FileNotFoundException || error is DirectoryNotFoundException);
                     errors.Add(Path.GetFileName(candidate) + ": " + error.Message);
                 }

@@ -8,7 +8,7 @@ namespace BelreTo {
         public uint[] Values;
     }
 
-    // Byte-Layouts: shared/formats/gdm-grle.md (GRLE v1 mit 21-Byte-Header, GDM "MDF/!MDF mit Blöcken je Kanalbereich).
+    // Byte-Layouts: GRLE v1 mit 21-Byte-Header, GDM "MDF/!MDF mit Blöcken je Kanalbereich.
     internal static class NativeRawMapDecoder {
         private const int MaxChannels = 24;
 
