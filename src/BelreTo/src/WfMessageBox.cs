@@ -49,11 +49,7 @@ namespace BelreTo
                 DialogResult[] results;
                 switch (buttons)
                 {
-                    case MessageBoxButtons.OKCancel: results = new[] { DialogResult.OK, DialogResult.Cancel }; break;
                     case MessageBoxButtons.YesNo: results = new[] { DialogResult.Yes, DialogResult.No }; break;
-                    case MessageBoxButtons.YesNoCancel: results = new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel }; break;
-                    case MessageBoxButtons.RetryCancel: results = new[] { DialogResult.Retry, DialogResult.Cancel }; break;
-                    case MessageBoxButtons.AbortRetryIgnore: results = new[] { DialogResult.Abort, DialogResult.Retry, DialogResult.Ignore }; break;
                     default: results = new[] { DialogResult.OK }; break;
                 }
                 WfButton[] created = new WfButton[results.Length];
@@ -62,13 +58,13 @@ namespace BelreTo
                     DialogResult result = results[i];
                     WfButton button = new WfButton { DialogResult = result, Text = Caption(result, english) };
                     if (result == DialogResult.Yes) button.Tag = "danger";
-                    else if (result == DialogResult.OK || result == DialogResult.Retry) button.Tag = "primary";
+                    else if (result == DialogResult.OK) button.Tag = "primary";
                     if (result == DialogResult.OK) AcceptButton = button;
                     created[i] = button;
                     Controls.Add(button);
                 }
                 _buttons = created;
-                CancelButton = Find(DialogResult.Cancel) ?? Find(DialogResult.No) ?? Find(DialogResult.OK);
+                CancelButton = Find(DialogResult.No) ?? Find(DialogResult.OK);
                 if (Find(DialogResult.No) != null) ActiveControl = Find(DialogResult.No);
                 AppTheme.Apply(this);
                 PerformLayout();
@@ -78,12 +74,8 @@ namespace BelreTo
             {
                 switch (result)
                 {
-                    case DialogResult.Cancel: return english ? "Cancel" : "Abbrechen";
                     case DialogResult.Yes: return english ? "Yes" : "Ja";
                     case DialogResult.No: return english ? "No" : "Nein";
-                    case DialogResult.Retry: return english ? "Retry" : "Wiederholen";
-                    case DialogResult.Abort: return english ? "Abort" : "Abbrechen";
-                    case DialogResult.Ignore: return english ? "Ignore" : "Ignorieren";
                     default: return "OK";
                 }
             }
