@@ -14,7 +14,6 @@ namespace BelreTo
         private readonly HubSourceClient _client;
         private readonly bool _dediHost;
         private readonly Action _connectionChanged;
-        private readonly Func<bool, string> _applyLanEnabled;
         private readonly bool _suppressLiveRefresh;
         private readonly Action<Form> _chooseTelemetryFolder;
         private readonly WfStatusChip _gameStatus;
@@ -22,15 +21,7 @@ namespace BelreTo
         private readonly Label _gameHint;
         private readonly Panel _scrollHost;
         private readonly TableLayoutPanel _content;
-        private readonly WfCheckBox _lanEnabled;
-        private readonly WfStatusChip _lanStatus;
-        private readonly TextBox _lanAddress;
-        private readonly Button _lanCopy;
-        private readonly Button _lanOpen;
-        private readonly PictureBox _lanQr;
-        private Bitmap _qrCode;
-        private string _currentLanAddress;
-        private bool _updatingLan;
+        private readonly LanCard _lan;
         private readonly WfStatusChip _hubStatus;
         private readonly Label _hubServer;
         private readonly TextBox _externalPlayerName;
@@ -57,7 +48,6 @@ namespace BelreTo
             _client = client;
             _dediHost = dediHost;
             _connectionChanged = connectionChanged;
-            _applyLanEnabled = applyLanEnabled;
             _suppressLiveRefresh = suppressLiveRefresh;
             Text = UiText.Get("connectionsTitle");
             Font = new Font("Segoe UI", 9.5F);
@@ -117,66 +107,8 @@ namespace BelreTo
             gameCard.Controls.Add(gameGrid);
             _content.Controls.Add(gameCard, 0, 2);
 
-            WfCard lanCard = new WfCard
-            {
-                Dock = DockStyle.Top,
-                AutoSize = false,
-                Height = 218,
-                Margin = new Padding(0, 0, 0, 14),
-                Padding = new Padding(20)
-            };
-            TableLayoutPanel lanGrid = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 3, RowCount = 5, Margin = new Padding(0) };
-            lanGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180));
-            lanGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            lanGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 122));
-            lanGrid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            lanGrid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            lanGrid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            lanGrid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            lanGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-            Label lanHeader = SectionTitle(UiText.Get("localNetwork"));
-            lanGrid.Controls.Add(lanHeader, 0, 0);
-            lanGrid.SetColumnSpan(lanHeader, 2);
-            _lanStatus = new WfStatusChip
-            {
-                Name = "LanStatusChip",
-                Text = UiText.Get("connectionInactive"),
-                Anchor = AnchorStyles.Right
-            };
-            lanGrid.Controls.Add(_lanStatus, 2, 0);
-            _lanEnabled = new WfCheckBox
-            {
-                Name = "LanEnabled",
-                Text = UiText.Get("connectionLanEnable"),
-                Checked = lanEnabled,
-                AutoSize = true,
-                Margin = new Padding(0, 10, 0, 9)
-            };
-            lanGrid.Controls.Add(_lanEnabled, 0, 1);
-            lanGrid.SetColumnSpan(_lanEnabled, 2);
-            lanGrid.Controls.Add(FieldLabel(UiText.Get("localAddress")), 0, 2);
-            _lanAddress = ReadOnlyAddress("LanAddress");
-            lanGrid.Controls.Add(_lanAddress, 1, 2);
-            FlowLayoutPanel lanActions = Actions();
-            _lanCopy = ActionButton(UiText.Get("copyAddress"));
-            _lanOpen = ActionButton(UiText.Get("openBrowser"));
-            lanActions.Controls.Add(_lanCopy);
-            lanActions.Controls.Add(_lanOpen);
-            lanGrid.Controls.Add(lanActions, 1, 3);
-            _lanQr = new PictureBox
-            {
-                Name = "LanQrCode",
-                Size = new Size(96, 96),
-                SizeMode = PictureBoxSizeMode.Zoom,
-                BackColor = Color.White,
-                Visible = false,
-                Anchor = AnchorStyles.Top | AnchorStyles.Right,
-                Margin = new Padding(14, 6, 10, 0)
-            };
-            lanGrid.Controls.Add(_lanQr, 2, 1);
-            lanGrid.SetRowSpan(_lanQr, 3);
-            lanCard.Controls.Add(lanGrid);
-            _content.Controls.Add(lanCard, 0, 3);
+            _lan = new LanCard(lanEnabled, applyLanEnabled);
+            _content.Controls.Add(_lan.Card, 0, 3);
 
             WfCard hubCard = new WfCard
             {
@@ -292,9 +224,6 @@ namespace BelreTo
             _scrollHost.Controls.Add(_content);
             Controls.Add(_scrollHost);
 
-            _lanEnabled.CheckedChanged += LanEnabledChanged;
-            _lanCopy.Click += (s, e) => CopyText(_currentLanAddress, _lanCopy, UiText.Get("addressCopied"));
-            _lanOpen.Click += (s, e) => OpenUrl(_currentLanAddress);
             _externalPlayerName.Leave += (s, e) => SaveExternalPlayerName();
             _liveCreate.Click += (s, e) => RunLiveLink(() => _client.CreateLiveLink(), true);
             _liveCopy.Click += (s, e) => CopyText(_liveState == null ? null : _liveState.Url, _liveCopy, UiText.Get("linkCopied"));
@@ -311,7 +240,7 @@ namespace BelreTo
 
             RefreshGameConnection();
             AppTheme.Apply(this);
-            UpdateLanAddress(lanAddresses);
+            _lan.UpdateLanAddress(lanAddresses);
             UpdateState(_client.Status);
             UpdateLiveState(null);
             UpdateContentSize();
@@ -386,7 +315,7 @@ namespace BelreTo
         internal void RefreshLanguage()
         {
             RefreshGameConnection();
-            if (_currentLanAddress == null) _lanAddress.Text = UiText.Get("lanInactive");
+            _lan.RefreshLanguage();
             if (_liveState == null || !_liveState.Active) _liveAddress.Text = UiText.Get("noLiveLink");
             UpdateState(_client.Status);
             UpdateContentSize();
@@ -430,53 +359,144 @@ namespace BelreTo
             }
         }
 
-        private void LanEnabledChanged(object sender, EventArgs e)
+        internal sealed class LanCard
         {
-            if (_updatingLan) return;
-            _updatingLan = true;
-            try
+            internal readonly WfCard Card;
+            private readonly Func<bool, string> _applyLanEnabled;
+            private readonly WfCheckBox _lanEnabled;
+            private readonly WfStatusChip _lanStatus;
+            private readonly TextBox _lanAddress;
+            private readonly Button _lanCopy;
+            private readonly Button _lanOpen;
+            private readonly PictureBox _lanQr;
+            private Bitmap _qrCode;
+            private string _currentLanAddress;
+            private bool _updatingLan;
+
+            internal LanCard(bool lanEnabled, Func<bool, string> applyLanEnabled)
             {
-                string addresses = _applyLanEnabled == null ? null : _applyLanEnabled(_lanEnabled.Checked);
-                UpdateLanAddress(addresses);
-                if (_lanEnabled.Checked && _currentLanAddress == null)
+                _applyLanEnabled = applyLanEnabled;
+                WfCard lanCard = new WfCard
                 {
-                    _lanEnabled.Checked = false;
+                    Dock = DockStyle.Top,
+                    AutoSize = false,
+                    Height = 218,
+                    Margin = new Padding(0, 0, 0, 14),
+                    Padding = new Padding(20)
+                };
+                TableLayoutPanel lanGrid = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 3, RowCount = 5, Margin = new Padding(0) };
+                lanGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180));
+                lanGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+                lanGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 122));
+                lanGrid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+                lanGrid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+                lanGrid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+                lanGrid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+                lanGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+                Label lanHeader = SectionTitle(UiText.Get("localNetwork"));
+                lanGrid.Controls.Add(lanHeader, 0, 0);
+                lanGrid.SetColumnSpan(lanHeader, 2);
+                _lanStatus = new WfStatusChip
+                {
+                    Name = "LanStatusChip",
+                    Text = UiText.Get("connectionInactive"),
+                    Anchor = AnchorStyles.Right
+                };
+                lanGrid.Controls.Add(_lanStatus, 2, 0);
+                _lanEnabled = new WfCheckBox
+                {
+                    Name = "LanEnabled",
+                    Text = UiText.Get("connectionLanEnable"),
+                    Checked = lanEnabled,
+                    AutoSize = true,
+                    Margin = new Padding(0, 10, 0, 9)
+                };
+                lanGrid.Controls.Add(_lanEnabled, 0, 1);
+                lanGrid.SetColumnSpan(_lanEnabled, 2);
+                lanGrid.Controls.Add(FieldLabel(UiText.Get("localAddress")), 0, 2);
+                _lanAddress = ReadOnlyAddress("LanAddress");
+                lanGrid.Controls.Add(_lanAddress, 1, 2);
+                FlowLayoutPanel lanActions = Actions();
+                _lanCopy = ActionButton(UiText.Get("copyAddress"));
+                _lanOpen = ActionButton(UiText.Get("openBrowser"));
+                lanActions.Controls.Add(_lanCopy);
+                lanActions.Controls.Add(_lanOpen);
+                lanGrid.Controls.Add(lanActions, 1, 3);
+                _lanQr = new PictureBox
+                {
+                    Name = "LanQrCode",
+                    Size = new Size(96, 96),
+                    SizeMode = PictureBoxSizeMode.Zoom,
+                    BackColor = Color.White,
+                    Visible = false,
+                    Anchor = AnchorStyles.Top | AnchorStyles.Right,
+                    Margin = new Padding(14, 6, 10, 0)
+                };
+                lanGrid.Controls.Add(_lanQr, 2, 1);
+                lanGrid.SetRowSpan(_lanQr, 3);
+                lanCard.Controls.Add(lanGrid);
+                Card = lanCard;
+                _lanEnabled.CheckedChanged += LanEnabledChanged;
+                _lanCopy.Click += (s, e) => CopyText(_currentLanAddress, _lanCopy, UiText.Get("addressCopied"));
+                _lanOpen.Click += (s, e) => OpenUrl(_currentLanAddress);
+            }
+
+            internal void RefreshLanguage()
+            {
+                if (_currentLanAddress == null) _lanAddress.Text = UiText.Get("lanInactive");
+            }
+
+            private void LanEnabledChanged(object sender, EventArgs e)
+            {
+                if (_updatingLan) return;
+                _updatingLan = true;
+                try
+                {
+                    string addresses = _applyLanEnabled == null ? null : _applyLanEnabled(_lanEnabled.Checked);
+                    UpdateLanAddress(addresses);
+                    if (_lanEnabled.Checked && _currentLanAddress == null)
+                    {
+                        _lanEnabled.Checked = false;
+                    }
+                }
+                finally
+                {
+                    _updatingLan = false;
                 }
             }
-            finally
-            {
-                _updatingLan = false;
-            }
-        }
 
-        private void UpdateLanAddress(string addresses)
-        {
-            _currentLanAddress = PreferredLanAddress(addresses);
-            bool active = _lanEnabled.Checked && _currentLanAddress != null;
-            _lanStatus.Active = active;
-            _lanStatus.Text = active ? UiText.Get("connectionActive") : UiText.Get("connectionInactive");
-            _lanAddress.Text = _currentLanAddress ?? UiText.Get("lanInactive");
-            _lanCopy.Enabled = _lanOpen.Enabled = active;
-            if (_qrCode != null)
+            internal void UpdateLanAddress(string addresses)
             {
+                _currentLanAddress = PreferredLanAddress(addresses);
+                bool active = _lanEnabled.Checked && _currentLanAddress != null;
+                _lanStatus.Active = active;
+                _lanStatus.Text = active ? UiText.Get("connectionActive") : UiText.Get("connectionInactive");
+                _lanAddress.Text = _currentLanAddress ?? UiText.Get("lanInactive");
+                _lanCopy.Enabled = _lanOpen.Enabled = active;
+                ReleaseQrCode();
+                if (active)
+                {
+                    try
+                    {
+                        _qrCode = QrCode.Encode(_currentLanAddress, 4);
+                        _lanQr.Image = _qrCode;
+                        _lanQr.Visible = true;
+                    }
+                    catch (ArgumentException)
+                    {
+                        _lanQr.Visible = false;
+                    }
+                }
+                else _lanQr.Visible = false;
+            }
+
+            internal void ReleaseQrCode()
+            {
+                if (_qrCode == null) return;
                 _lanQr.Image = null;
                 _qrCode.Dispose();
                 _qrCode = null;
             }
-            if (active)
-            {
-                try
-                {
-                    _qrCode = QrCode.Encode(_currentLanAddress, 4);
-                    _lanQr.Image = _qrCode;
-                    _lanQr.Visible = true;
-                }
-                catch (ArgumentException)
-                {
-                    _lanQr.Visible = false;
-                }
-            }
-            else _lanQr.Visible = false;
         }
 
         internal static string PreferredLanAddress(string addresses)
@@ -779,11 +799,7 @@ namespace BelreTo
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing && _qrCode != null)
-            {
-                _qrCode.Dispose();
-                _qrCode = null;
-            }
+            if (disposing) _lan.ReleaseQrCode();
             base.Dispose(disposing);
         }
     }
