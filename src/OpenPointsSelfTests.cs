@@ -157,6 +157,13 @@ namespace BelreTo {
      Assert(config.VehicleHudX == 0 && config.VehicleHudY == 0 && hud.Location == Point.Empty, "Ziehen in die Ecke gibt keine Lage 0..1");
      hud.BeginDrag(new Point(hud.Left + 5, hud.Top + 5)); hud.DragTo(new Point(5000, 5000)); hud.EndDrag();
      Assert(config.VehicleHudX == 1 && config.VehicleHudY == 1 && hud.Right == 1280 && hud.Bottom == 720, "Ziehen in die ferne Ecke gibt keine Lage 0..1");
+     // Mit der Maus gezogen bleibt der Griffpunkt unter dem Zeiger, obwohl das Panel unter ihm mitwandert.
+     Point grabbed = hud.Location;
+     LayerSelfTests.Invoke(hud, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+     LayerSelfTests.Invoke(hud, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, -15, 5, 0));
+     LayerSelfTests.Invoke(hud, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 5, 5, 0));
+     Assert(hud.Location == new Point(grabbed.X - 20, grabbed.Y), "HUD folgt beim Ziehen nicht dem Mauszeiger: " + hud.Location);
+     LayerSelfTests.Invoke(hud, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
      items[4].PerformClick();
      Assert(config.VehicleHudScale == 1 && config.VehicleHudOpacity == .65 && config.VehicleHudX == -1 && config.VehicleHudY == -1 && hud.Location == home, "'Standardwerte' setzt HUD nicht zurück");
      UiText.Language = "en"; hud.Configure(config);

@@ -151,8 +151,8 @@ namespace BelreTo {
             if (_pending != null) { LocalVehicleHudData data = _pending; _pending = null; UpdateData(data, _pendingUnit); }
             if (_config != null) _config.Save(); LayoutInViewport(Viewport); RefreshMap();
         }
-        protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == MouseButtons.Left) BeginDrag(e.Location); }
-        protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); DragTo(e.Location); }
+        protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == MouseButtons.Left) BeginDrag(new Point(Left + e.X, Top + e.Y)); }
+        protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); DragTo(new Point(Left + e.X, Top + e.Y)); }
         protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); if (e.Button == MouseButtons.Left) EndDrag(); }
     }
 
