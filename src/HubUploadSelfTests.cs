@@ -132,6 +132,16 @@ namespace BelreTo {
      client.SetLayerCatalog(HubPairingSelfTests.Catalog("Wachstum neu"));
      update=hub.Receive(3000);
      Assert(update!=null&&update.Contains("\"seq\":5,")&&update.Contains("\"title\":\"Wachstum neu\"")&&update.Contains("\"features\":"),"Geänderter Layerkatalog erreicht den Hub nicht: "+update);
+     // Ein Live-Link einer anderen Verbindung hält die Quelle nicht auf; ein Sitzungswechsel vor dem Anfangsstand meldet die neue Sitzung an.
+     hub.Handler=request=>request.Path.Contains("/overview/")?new FakeHub.Reply(204,""):HubPairingSelfTests.Live("tsrv_andere");
+     client.Stop();client.Start();
+     hello=hub.Receive(8000);
+     Assert(hello!=null&&hello.StartsWith("{\"type\":\"source.hello\"",StringComparison.Ordinal),"Fremder Live-Link verhindert die Liveverbindung: "+hello);
+     TelemetrySnapshot second=LayerSelfTests.Snapshot(18);second.SessionId="zweite-sitzung";
+     client.Publish(second,null,null);client.SetOverview(png,"zweite-sitzung");
+     hub.Send("{\"type\":\"hub.ready\"}");
+     hello=hub.Receive(8000);
+     Assert(hello!=null&&hello.StartsWith("{\"type\":\"source.hello\"",StringComparison.Ordinal)&&hello.Contains("\"sessionId\":\"zweite-sitzung\""),"Sitzungswechsel beendet die Hub-Liveverbindung: "+hello);
      client.Stop();
     }
    }

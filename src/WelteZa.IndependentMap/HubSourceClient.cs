@@ -633,6 +633,7 @@ namespace BelreTo
                         // Other live-link failures must not suppress the source connection.
                         if (CredentialRejected) break;
                     }
+                    catch (InvalidDataException) { }
                     token.ThrowIfCancellationRequested();
                     RunConnection(token);
                     reconnectDelay = 1;
@@ -875,7 +876,7 @@ namespace BelreTo
             lock (_sync)
             {
                 if (!String.Equals(_sessionId, sessionId, StringComparison.Ordinal))
-                    throw new OperationCanceledException();
+                    throw new HubSessionChangedException();
                 return ++_sourceSequence;
             }
         }

@@ -93,7 +93,7 @@ namespace BelreTo
                     HubPairingSelfTests.RejectedCredentialKeepsStorageAndAllowsPairing);
                 Test("SELVILOR-Hub: gemeinsames Upload-Budget, Leerlauf ohne Burst und Abbruch",
                     HubUploadSelfTests.SharedBudgetAndCancellation);
-                Test("SELVILOR-Hub: vollständiger Anfangsstand, kompakte Updates und geänderte Kartendaten",
+                Test("SELVILOR-Hub: vollständiger Anfangsstand, kompakte Updates, geänderte Kartendaten und Neuanmeldung",
                     HubUploadSelfTests.FeaturesOnlyWhenNeeded);
                 Test("Gemeinsame Verbindungsoberfläche ohne Technikfelder", TestUnifiedConnectionsDialog);
                 Test("pH-Legende numerisch, veraltete Daten zuletzt", LayerSelfTests.PhLegendOrder);
