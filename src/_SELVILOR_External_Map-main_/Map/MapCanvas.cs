@@ -607,6 +607,7 @@ namespace BelreTo
             if (Fields == null || (!ShowFieldBorders && !ShowFieldNumbers)) return;
             foreach (FieldShape field in Fields.Fields)
             {
+                if (field.Points == null) continue;
                 PointF[] points = new PointF[field.Points.Length];
                 for (int i = 0; i < points.Length; i++)
                     points[i] = MapToPixel(field.Points[i].X, field.Points[i].Y, imageRect);
@@ -942,6 +943,7 @@ namespace BelreTo
         {
             bool inside = false;
             PointF[] points = field.Points;
+            if (points == null) return false;
             for (int i = 0, j = points.Length - 1; i < points.Length; j = i++)
             {
                 PointF pi = MapToPixel(points[i].X, points[i].Y, rect), pj = MapToPixel(points[j].X, points[j].Y, rect);
