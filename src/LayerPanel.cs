@@ -407,7 +407,8 @@ namespace BelreTo {
       SetMinimapPlusAvailable(false);
     }
 
-    private static void AddTitle(FlowLayoutPanel panel, string text) { panel.Controls.Add(new Label { Text = text, AutoSize = true, Font = new Font("Segoe UI", 9, FontStyle.Bold), Margin = new Padding(3, 12, 3, 5) }); }
+    private static readonly Font TitleFont = new Font("Segoe UI", 9, FontStyle.Bold);
+    private static void AddTitle(FlowLayoutPanel panel, string text) { panel.Controls.Add(new Label { Text = text, AutoSize = true, Font = TitleFont, Margin = new Padding(3, 12, 3, 5) }); }
     private CheckBox Check(FlowLayoutPanel panel, string textKey, bool value, Action<bool> change) {
       var check = new WfCheckBox { Text = UiText.Get(textKey), Tag = textKey, Checked = value, AutoSize = true, MaximumSize = new Size(230, 0) };
       check.CheckedChanged += (s, e) => { change(check.Checked); _canvas.InvalidateStatic(); };
@@ -856,7 +857,7 @@ namespace BelreTo {
             if (pollResult.Raster.LayerId == "VANILLA_GROWTH") _hoverGrowthAcceptedUtc = DateTime.UtcNow;
             _deltaSequence = 0; _deltaAStamp = _deltaBStamp = DateTime.MinValue;
             _aStamp = pollResult.AStamp; _bStamp = pollResult.BStamp; _nativeAStamp = pollResult.NativeAStamp; _nativeBStamp = pollResult.NativeBStamp;
-            if (_selected == pollResult.Raster.LayerId) _canvas.ActiveLayer = pollResult.Raster;
+            if (_selected == pollResult.Raster.LayerId || (oldRaster != null && _canvas.ActiveLayer == oldRaster)) _canvas.ActiveLayer = pollResult.Raster;
             if (oldRaster != null) oldRaster.Dispose();
             double endToEndMilliseconds = _requestStartedUtc == DateTime.MinValue ? 0 : (DateTime.UtcNow - _requestStartedUtc).TotalSeconds;
             _awaitingRaster = false;
