@@ -6,6 +6,7 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 
@@ -59,6 +60,7 @@ namespace BelreTo
                 Test("Zentrale deutsche/englische UI-Texte", TestLocalization);
                 Test("SELVILOR-Oberfläche verwendet eigene grüne Auswahlsteuerung statt Windows-Blau",
                     TestModernSelectionControls);
+                Test("Eigene Bildlaufleisten verlassen den alten Container mit ihrem Besitzer", TestOwnedScrollBarsFollowOwner);
                 Test("App-Toolbar: Vollbild neben Vordergrund, ohne doppelten Trenner; obere Zeile ausgeblendet",
                     MainToolbarSelfTests.Run);
                 Test("Sprachwechsel zur Laufzeit: Toolbar und Ebenenauswahl DE/EN", MainToolbarSelfTests.Language);
@@ -221,6 +223,23 @@ namespace BelreTo
                 }
                 Assert(hasAccent, "SELVILOR-Grün wird in Auswahlsteuerungen nicht gezeichnet");
                 Assert(!hasWindowsBlue, "Windows-Blau ist weiterhin in Auswahlsteuerungen enthalten");
+            }
+        }
+
+        private static void TestOwnedScrollBarsFollowOwner()
+        {
+            using (Form form = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(-10000, -10000), Size = new Size(300, 300) })
+            using (Panel owner = new Panel { AutoScroll = true, Size = new Size(120, 120) })
+            {
+                owner.Controls.Add(new Panel { Size = new Size(400, 400) });
+                form.Controls.Add(owner);
+                AppTheme.Apply(form);
+                form.Show();
+                Application.DoEvents();
+                Assert(form.Controls.OfType<OwnedScrollBar>().Count(bar => bar.Visible) == 2, "Eigene Bildlaufleisten fehlen");
+                form.Controls.Remove(owner);
+                Application.DoEvents();
+                Assert(!form.Controls.OfType<OwnedScrollBar>().Any(), "Bildlaufleisten bleiben nach dem Entfernen des Besitzers im alten Container");
             }
         }
 

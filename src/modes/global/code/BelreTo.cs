@@ -180,7 +180,13 @@ namespace BelreTo
             {
                 if (!ReferenceEquals(_parent, _owner.Parent))
                 {
-                    if (_parent != null) _parent.Layout -= Layout;
+                    if (_parent != null)
+                    {
+                        _parent.Layout -= Layout;
+                        _parent.Controls.Remove(_vertical);
+                        _parent.Controls.Remove(_horizontal);
+                        _parent.Controls.Remove(_corner);
+                    }
                     _parent = _owner.Parent;
                     if (_parent != null)
                     {
