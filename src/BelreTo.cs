@@ -165,7 +165,15 @@ namespace BelreTo {
                 if (AppConfig.Load().HasHubCredential) throw new Exception("Veraltetes Speichern hat eine entfernte Kopplung wiederhergestellt");
                 stale.HubEnabled = true; stale.HubServerId = "config-test-server"; stale.HubSourceId = "intentional-new-source"; stale.SetHubSourceCredential("synthetic-intentional-key"); stale.Save();
                 if (AppConfig.Load().HubSourceId != "intentional-new-source") throw new Exception("Bewusstes erneutes Pairing wurde nicht gespeichert");
+                AppConfig locked;
+                using (new FileStream(AppConfig.ConfigPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) locked = AppConfig.Load();
+                locked.Save();
+                if (AppConfig.Load().WindowX != 346) throw new Exception("Standardwerte nach gesperrtem Laden haben die gespeicherte Konfiguration überschrieben");
+                File.WriteAllText(AppConfig.ConfigPath, "<AppConfig");
+                AppConfig.Load().Save();
+                if (!File.ReadAllText(AppConfig.ConfigPath + ".unreadable").StartsWith("<AppConfig", StringComparison.Ordinal) || AppConfig.Load().WindowX == 346) throw new Exception("Unlesbare Konfiguration wird nicht beiseitegelegt oder blockiert das Speichern");
             } finally {
+                File.Delete(AppConfig.ConfigPath + ".unreadable");
                 if (original == null) { if (File.Exists(AppConfig.ConfigPath)) File.Delete(AppConfig.ConfigPath); }
                 else File.WriteAllBytes(AppConfig.ConfigPath, original);
             }

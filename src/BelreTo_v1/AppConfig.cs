@@ -132,6 +132,9 @@ namespace BelreTo
             catch (Exception ex)
             {
                 AppLog.Write("Konfiguration konnte nicht gelesen werden: " + ex.Message);
+                // Eine gesperrte Datei bleibt unverändert; eine unlesbare wird vor dem nächsten Speichern beiseitegelegt.
+                if (ex is IOException || ex is UnauthorizedAccessException) return new AppConfig { _loadFailed = true };
+                try { File.Copy(ConfigPath, ConfigPath + ".unreadable", true); } catch (IOException) { }
                 return new AppConfig();
             }
         }
@@ -144,6 +147,7 @@ namespace BelreTo
                 {
                     Normalize();
                     XmlSerializer serializer = new XmlSerializer(typeof(AppConfig));
+                    if (_loadFailed && File.Exists(ConfigPath)) throw new IOException("die gespeicherte Konfiguration war beim Start gesperrt");
                     if (File.Exists(ConfigPath) && string.Equals(_loadedHubBinding, HubBindingStamp(), StringComparison.Ordinal))
                     {
                         AppConfig latest;
@@ -163,6 +167,7 @@ namespace BelreTo
                         if (File.Exists(ConfigPath)) File.Replace(temporaryPath, ConfigPath, null);
                         else File.Move(temporaryPath, ConfigPath);
                         _loadedHubBinding = HubBindingStamp();
+                        _loadFailed = false;
                     }
                     finally
                     {
@@ -222,5 +227,6 @@ namespace BelreTo
         }
         private static readonly object SaveSync = new object();
         private string _loadedHubBinding;
+        private bool _loadFailed;
     }
 }

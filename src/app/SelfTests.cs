@@ -117,7 +117,7 @@ namespace BelreTo
                 Test("Offene Punkte: HUD-Einstellungen, kleiner Viewport und Reset",
                     OpenPointsSelfTests.HudSettings);
                 Test("Konfiguration XML Roundtrip", () => TestConfigRoundtrip(temporary));
-                Test("Hub-Kopplung bleibt bei veraltetem Speichern erhalten; Entfernen und erneutes Pairing",
+                Test("Hub-Kopplung bleibt bei veraltetem Speichern erhalten; Entfernen, erneutes Pairing und ungelesene Konfiguration",
                     HubConfigSelfTests.StaleSaveRetainsNewPairing);
                 Test("App verhindert parallelen Start und erlaubt Neustart nach Beenden",
                     HubConfigSelfTests.SingleInstance);
