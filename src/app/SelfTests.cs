@@ -454,6 +454,7 @@ namespace BelreTo
                 graphics.Clear(Color.DarkSlateGray);
                 atlas.Draw(graphics, "mapHotspots.playerPosition", new PointF(32, 64), 60, 0, Color.White);
                 atlas.Draw(graphics, "mapHotspots.tractor", new PointF(96, 64), 60, 0, Color.White);
+                Directory.CreateDirectory(Path.Combine("work", "layers-build-tests"));
                 bitmap.Save(Path.Combine("work", "layers-build-tests", "atlas-orientation.png"), ImageFormat.Png);
             }
         }
@@ -484,9 +485,12 @@ namespace BelreTo
             UiText.Language = "de";
             Assert(UiText.Get("waiting").StartsWith("Warte"), "Deutsche Ressource fehlt");
             UiText.Language = "en";
-            Assert(UiText.Get("waiting").StartsWith("Waiting") &&
-                UiText.Format("field", 82) == "Field 82", "Englische Ressource fehlt");
-            UiText.Language = "de";
+            try
+            {
+                Assert(UiText.Get("waiting").StartsWith("Waiting") &&
+                    UiText.Format("field", 82) == "Field 82", "Englische Ressource fehlt");
+            }
+            finally { UiText.Language = "de"; }
         }
 
 
