@@ -690,6 +690,7 @@ namespace BelreTo
             try
             {
                 Clipboard.SetText(value);
+                if (button.Text == confirmation) return;
                 string old = button.Text;
                 button.Text = confirmation;
                 Timer timer = new Timer { Interval = 1400 };

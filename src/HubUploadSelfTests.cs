@@ -40,7 +40,7 @@ namespace BelreTo {
    Assert(alone>=rate/2&&shared>=rate/2,"Upload-Budget wird nicht ausgeschöpft: allein "+alone+" B, gemeinsam "+shared+" B in 1 s");
 
    var images=new long[2];
-   using(var first=new CancellationTokenSource())using(var second=new CancellationTokenSource()){
+   using(var first=new CancellationTokenSource())using(var second=new CancellationTokenSource())try{
     Task waiting;
     using(limiter.PrioritizeLiveMessage()){
      Task blocked=Drain(limiter,false,first.Token,images,0);
@@ -56,7 +56,7 @@ namespace BelreTo {
     bool thrown=false;
     try{limiter.Wait(Chunk,first.Token,true);}catch(OperationCanceledException){thrown=true;}
     Assert(thrown&&cancelled.ElapsedMilliseconds<100,"Abgebrochenes Warten wirft nicht sofort");
-   }
+   }finally{first.Cancel();second.Cancel();}
    Thread.Sleep(2000);
    var idle=Stopwatch.StartNew();
    for(int i=0;i<10;i++)limiter.Wait(Chunk,CancellationToken.None,false);

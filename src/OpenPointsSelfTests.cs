@@ -113,7 +113,9 @@ namespace BelreTo {
     float current = 1f;
     foreach (float factor in new[] { 1f, 1.5f, 2f, 1f }) {
      // DPI-Wechsel: Schrift und Abmessungen wachsen gemeinsam, danach legt der Dialog neu aus.
+     Font previous = form.Font;
      form.Font = new Font(original.FontFamily, original.Size * factor, original.Style);
+     if (previous != original) previous.Dispose();
      form.Scale(new SizeF(factor / current, factor / current)); current = factor;
      form.PerformLayout(); Application.DoEvents();
      string dpi = (int)(96 * factor) + " DPI";
@@ -126,6 +128,7 @@ namespace BelreTo {
     }
     Assert(Math.Abs(form.ClientSize.Width - initialForm.Width) <= 1 && Math.Abs(form.ClientSize.Height - initialForm.Height) <= 1 && Math.Abs(label.Height - initialLabel.Height) <= 1 && Math.Abs(buttons[0].Width - initialButton.Width) <= 1,
      "Dialog kehrt nach 96/144/192/96 DPI nicht zur Ausgangsgröße zurück: " + form.ClientSize + " statt " + initialForm);
+    Font last = form.Font; form.Font = original; last.Dispose();
    }
   }
 

@@ -169,7 +169,7 @@ namespace BelreTo
             foreach (LocalFill fill in data.fills) {
                 if (string.IsNullOrEmpty(fill.fillTypeId)) { result.Add(fill); continue; }
                 string key = fill.fillTypeId + "\u001F" + fill.isStep + "\u001F" + fill.info; LocalFill sum;
-                if (map.TryGetValue(key, out sum)) { sum.level += fill.level; sum.capacity += fill.capacity; sum.maxReached = fill.maxReached; }
+                if (map.TryGetValue(key, out sum)) { sum.level += fill.level; sum.capacity += fill.capacity; sum.maxReached &= fill.maxReached; }
                 else { sum = new LocalFill { name = FillName(fill), info = fill.info, nativeUnit = fill.nativeUnit, fillTypeId = fill.fillTypeId, level = fill.level, capacity = fill.capacity, tonnesPerLiter = fill.tonnesPerLiter, isStep = fill.isStep, maxReached = fill.maxReached }; map.Add(key, sum); result.Add(sum); }
             }
             return result;

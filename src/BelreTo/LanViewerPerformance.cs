@@ -192,8 +192,9 @@ namespace BelreTo
                     foreach (EventClient client in clients) client.Connection.Close();
                     foreach (EventClient client in clients) client.Reader.Join(2000);
                 }
-                foreach (KeyValuePair<string, List<double>> route in timings.OrderBy(r => r.Key, StringComparer.Ordinal))
-                    lines.Add(string.Format(Invariant, "Route {0}: {1} Anfragen, {2}; {3} Bytes", route.Key, route.Value.Count, Statistics(route.Value), sizes[route.Key]));
+                lock (timings)
+                    foreach (KeyValuePair<string, List<double>> route in timings.OrderBy(r => r.Key, StringComparer.Ordinal))
+                        lines.Add(string.Format(Invariant, "Route {0}: {1} Anfragen, {2}; {3} Bytes", route.Key, route.Value.Count, Statistics(route.Value), sizes[route.Key]));
                 server.Stop();
                 try
                 {

@@ -701,7 +701,7 @@ namespace BelreTo
 
         private static void WriteBytes(Stream stream, int status, string type, byte[] data, string extraHeaders = null, string cacheControl = "no-store")
         {
-            var text = status == 200 ? "OK" : status == 204 ? "No Content" : status == 202 ? "Accepted" : status == 303 ? "See Other" : status == 400 ? "Bad Request" : status == 401 ? "Unauthorized" : status == 403 ? "Forbidden" : status == 404 ? "Not Found" : status == 405 ? "Method Not Allowed" : status == 413 ? "Payload Too Large" : status == 429 ? "Too Many Requests" : "Service Unavailable";
+            var text = status == 200 ? "OK" : status == 204 ? "No Content" : status == 202 ? "Accepted" : status == 303 ? "See Other" : status == 400 ? "Bad Request" : status == 401 ? "Unauthorized" : status == 403 ? "Forbidden" : status == 404 ? "Not Found" : status == 405 ? "Method Not Allowed" : status == 413 ? "Payload Too Large" : status == 415 ? "Unsupported Media Type" : status == 429 ? "Too Many Requests" : "Service Unavailable";
             WriteRaw(stream, "HTTP/1.1 " + status + " " + text + "\r\nContent-Type: " + type + "\r\nContent-Length: " + data.Length.ToString(CultureInfo.InvariantCulture) + "\r\nCache-Control: " + cacheControl + "\r\nX-Content-Type-Options: nosniff\r\nReferrer-Policy: no-referrer\r\nContent-Security-Policy: default-src 'self'; connect-src 'self'; img-src 'self' blob:; style-src 'self'; script-src 'self'; base-uri 'self'; object-src 'none'; frame-ancestors 'none'\r\nX-Frame-Options: DENY\r\nPermissions-Policy: camera=(), microphone=(), geolocation=()\r\n" + (extraHeaders ?? "") + "Connection: close\r\n\r\n");
             stream.Write(data, 0, data.Length);
             stream.Flush();

@@ -51,7 +51,8 @@ namespace BelreTo
             while((bits.Count&7)!=0)bits.Add(0);
             byte[] result=new byte[DataCodewords];
             for(int i=0;i<bits.Count;i++)result[i>>3]|=(byte)(bits[i]<<(7-(i&7)));
-            for(int i=(bits.Count+7)/8;i<result.Length;i++)result[i]=(byte)((i&1)==0?0xEC:0x11);
+            int pad=(bits.Count+7)/8;
+            for(int i=pad;i<result.Length;i++)result[i]=(byte)(((i-pad)&1)==0?0xEC:0x11);
             return result;
         }
 

@@ -29,13 +29,14 @@ namespace BelreTo
             private readonly Label _message;
             private readonly WfButton[] _buttons;
             private readonly MessageBoxIcon _icon;
+            private readonly Font _font;
             private bool _arranging;
 
             internal MessageForm(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
             {
                 _icon = icon;
                 Text = caption;
-                Font = new Font("Segoe UI", 9.5F);
+                Font = _font = new Font("Segoe UI", 9.5F);
                 AutoScaleMode = AutoScaleMode.Dpi;
                 FormBorderStyle = FormBorderStyle.FixedDialog;
                 MaximizeBox = false;
@@ -88,6 +89,12 @@ namespace BelreTo
             private int Scaled(int value) { return (int)Math.Round(value * Font.Height / 17f); }
 
             private int IconSize { get { return _icon == MessageBoxIcon.None ? 0 : Scaled(32); } }
+
+            protected override void Dispose(bool disposing)
+            {
+                base.Dispose(disposing);
+                if (disposing) _font.Dispose();
+            }
 
             protected override void OnFontChanged(EventArgs e)
             {

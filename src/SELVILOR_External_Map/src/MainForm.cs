@@ -66,8 +66,10 @@ namespace BelreTo
 
         private void StopHelperMonitor()
         {
+            bool show = _config.ShowHelpers;
             _config.ShowHelpers = false;
             WriteHelperRequest(true);
+            _config.ShowHelpers = show;
         }
         private readonly AppConfig _config;
         private readonly MapCanvas _canvas;

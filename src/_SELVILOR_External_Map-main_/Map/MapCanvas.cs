@@ -245,11 +245,12 @@ namespace BelreTo
         public void CenterOn(double mapU, double mapV)
         {
             if (_mapImage == null) return;
-            if (_zoom <= 1.0001) _zoom = 2.0;
+            bool zoomed = _zoom <= 1.0001;
+            if (zoomed) _zoom = 2.0;
             RectangleF imageRect = GetCenteredImageRectangle();
             double nextX = ClientSize.Width / 2.0 - (imageRect.Left + mapU * imageRect.Width);
             double nextY = ClientSize.Height / 2.0 - (imageRect.Top + mapV * imageRect.Height);
-            if (Math.Abs(nextX - _panX) < 0.05 && Math.Abs(nextY - _panY) < 0.05) return;
+            if (!zoomed && Math.Abs(nextX - _panX) < 0.05 && Math.Abs(nextY - _panY) < 0.05) return;
             _panX = nextX;
             _panY = nextY;
             ClampPan();

@@ -76,6 +76,7 @@ namespace BelreTo
             _body = body;
             _host = new ToolStripControlHost(body) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false };
             _popup.Items.Add(_host);
+            _popup.Closing += (s, e) => { if (e.CloseReason == ToolStripDropDownCloseReason.AppClicked && _button.ClientRectangle.Contains(_button.PointToClient(Cursor.Position))) e.Cancel = true; };
             _button.Click += delegate
             {
                 if (_popup.Visible) { _popup.Close(); return; }
