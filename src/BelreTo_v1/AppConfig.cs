@@ -134,7 +134,7 @@ namespace BelreTo
                 AppLog.Write("Konfiguration konnte nicht gelesen werden: " + ex.Message);
                 // Eine gesperrte Datei bleibt unverändert; eine unlesbare wird vor dem nächsten Speichern beiseitegelegt.
                 if (ex is IOException || ex is UnauthorizedAccessException) return new AppConfig { _loadFailed = true };
-                try { File.Copy(ConfigPath, ConfigPath + ".unreadable", true); } catch (IOException) { }
+                try { File.Copy(ConfigPath, ConfigPath + ".unreadable", true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                 return new AppConfig();
             }
         }
