@@ -62,7 +62,7 @@ namespace BelreTo {
                 Assert(!All(panel).Any(c => c.Text == UiText.Get("refresh") || c.Text == UiText.Get("autoRefresh")), "Alte Refresh-Bedienelemente vorhanden");
                 Assert(((Label)Field(panel, "_status")).Parent == null, "Zeitstempel bleibt in normaler UI");
                 Assert(All(panel).Where(c => c is Button).All(c => c is WfButton), "Windows-Standardbutton im Layerbereich");
-                using (Bitmap image = new Bitmap(250, 760)) { panel.Size = image.Size; panel.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); Directory.CreateDirectory("work/tests"); image.Save("work/tests/hotfix-layers.png"); }
+                using (Bitmap image = new Bitmap(250, 760)) { panel.Size = image.Size; panel.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); image.Save("work/tests/hotfix-layers.png"); }
             }
         }
         public static void Hud() {
@@ -80,7 +80,7 @@ namespace BelreTo {
                 using (LocalVehicleHudPanel hud = new LocalVehicleHudPanel()) {
                     hud.UpdateData(data, "L"); hud.Size = hud.FitSize(360, 1000);
                     Assert(!hud.AutoScroll && hud.Controls.Count == 0, "HUD besitzt scrollbaren Text-/Schema-Bereich");
-                    using (Bitmap image = new Bitmap(hud.Width, hud.Height)) { hud.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); Directory.CreateDirectory("work/tests"); image.Save("work/tests/hotfix-hud.png"); }
+                    using (Bitmap image = new Bitmap(hud.Width, hud.Height)) { hud.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); image.Save("work/tests/hotfix-hud.png"); }
                     Size fit = hud.FitSize(320, 440); Assert(fit.Width <= 320 && fit.Height <= 440, "HUD läuft aus verfügbarem Bereich");
                     hud.UpdateData(null, "L"); Assert(!hud.Visible && data.fills[0].level == 7000, "Ausschalten verändert Telemetrie");
                     UiText.Language = "en";

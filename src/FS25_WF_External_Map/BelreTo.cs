@@ -172,7 +172,6 @@ namespace BelreTo {
                 bool foundBorder = false;
                 for (int yy = 0; yy < bitmap.Height && !foundBorder; yy++) for (int xx = 0; xx < bitmap.Width; xx++) if (bitmap.GetPixel(xx, yy).ToArgb() == Color.White.ToArgb()) { foundBorder = true; break; }
                 Assert(foundBorder, "Selected native schema has no visible border");
-                Directory.CreateDirectory(Path.Combine("work", "tests"));
                 bitmap.Save(Path.Combine("work", "tests", "local-schema-preview.png"));
             }
             LocalFill fill = snapshot.LocalVehicleHud.fills[0];

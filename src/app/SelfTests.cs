@@ -27,6 +27,8 @@ namespace BelreTo
             Directory.CreateDirectory(temporary);
             _artifactDirectory = Path.GetDirectoryName(Path.GetFullPath(reportPath));
             Directory.CreateDirectory(_artifactDirectory);
+            Directory.CreateDirectory(Path.Combine("work", "tests"));
+            Directory.CreateDirectory(Path.Combine("work", "layers-build-tests"));
             File.WriteAllText(Path.Combine(_artifactDirectory, "SELF_TEST_PROGRESS.txt"), "", Encoding.UTF8);
             Lines.Add("SELVILOR External Map – automatischer Selbsttest");
             Lines.Add("Zeit: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
@@ -454,7 +456,6 @@ namespace BelreTo
                 graphics.Clear(Color.DarkSlateGray);
                 atlas.Draw(graphics, "mapHotspots.playerPosition", new PointF(32, 64), 60, 0, Color.White);
                 atlas.Draw(graphics, "mapHotspots.tractor", new PointF(96, 64), 60, 0, Color.White);
-                Directory.CreateDirectory(Path.Combine("work", "layers-build-tests"));
                 bitmap.Save(Path.Combine("work", "layers-build-tests", "atlas-orientation.png"), ImageFormat.Png);
             }
         }
