@@ -27,7 +27,7 @@ namespace BelreTo
                 reader.ReadUInt32(); // depth
                 reader.ReadUInt32(); // mipmaps
                 for (int i = 0; i < 11; i++) reader.ReadUInt32(); // reserved
-                uint pixelSize = reader.ReadUInt32();
+                uint pixelFormatSize = reader.ReadUInt32();
                 uint flags = reader.ReadUInt32();
                 uint fourCc = reader.ReadUInt32();
                 int rgbBits = checked((int)reader.ReadUInt32());
@@ -38,7 +38,7 @@ namespace BelreTo
                 reader.ReadUInt32(); // caps
                 reader.ReadUInt32(); reader.ReadUInt32(); reader.ReadUInt32(); reader.ReadUInt32();
 
-                if (pixelSize != 32 || width <= 0 || height <= 0 || width > 32768 || height > 32768)
+                if (pixelFormatSize != 32 || width <= 0 || height <= 0 || width > 32768 || height > 32768)
                     throw new InvalidDataException("Nicht unterstützte DDS-Abmessungen");
 
                 string format = "";

@@ -19,31 +19,31 @@ namespace BelreTo {
    ((HubSourceClient)Field(form,"_hubClient")).Dispose();
   }
   internal static void Directories(){
-   string old=Path.Combine(Path.GetTempPath(),"SELVILOR-game-connection-"+Guid.NewGuid().ToString("N"));
+   string folder=Path.Combine(Path.GetTempPath(),"SELVILOR-game-connection-"+Guid.NewGuid().ToString("N"));
    string oldLanguage=UiText.Language;UiText.Language="de";
    try{
     var config=new AppConfig{HubEnabled=false,LanViewerEnabled=false};
     Assert(config.TelemetryPath==Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),"My Games","FarmingSimulator2025","modSettings","BelreTo"),"Standardpfad wurde geändert");
-    config.TelemetryPath=old;
+    config.TelemetryPath=folder;
     using(var form=new MainForm(config,false)){
      try{
       var status=(ToolStripButton)Field(form,"_gameButton");
       Assert(!status.Checked && status.Text==UiText.Get("gameMissingToolbar"),"Nicht vorhandener Ordner wird als bereit angezeigt");
-      Directory.CreateDirectory(old);
+      Directory.CreateDirectory(folder);
       Invoke(form,"RefreshGameConnectionStatus",true);
       Assert(!status.Checked,"Leerer Ordner wird als bereit angezeigt");
-      File.WriteAllText(Path.Combine(old,"telemetry_A.xml"),"<telemetry");
+      File.WriteAllText(Path.Combine(folder,"telemetry_A.xml"),"<telemetry");
       Invoke(form,"RefreshGameConnectionStatus",true);
       Assert(!status.Checked,"Unvollständige Datei wird als bereit angezeigt");
-      File.WriteAllText(Path.Combine(old,"telemetry_A.xml"),Fixture());
+      File.WriteAllText(Path.Combine(folder,"telemetry_A.xml"),Fixture());
       Invoke(form,"RefreshGameConnectionStatus",true);
-      Assert(status.Checked && status.Text==UiText.Get("gameReadyToolbar") && status.ToolTipText==old,"Gültiger Ordner wird nicht als bereit angezeigt");
-      File.Delete(Path.Combine(old,"telemetry_A.xml"));
+      Assert(status.Checked && status.Text==UiText.Get("gameReadyToolbar") && status.ToolTipText==folder,"Gültiger Ordner wird nicht als bereit angezeigt");
+      File.Delete(Path.Combine(folder,"telemetry_A.xml"));
       Invoke(form,"RefreshGameConnectionStatus",true);
       Assert(!status.Checked && status.Text==UiText.Get("gameMissingToolbar"),"Status reagiert nicht auf fehlende Daten");
      }finally{DisposeWorkers(form);}
     }
-   }finally{UiText.Language=oldLanguage;if(Directory.Exists(old))Directory.Delete(old,true);}
+   }finally{UiText.Language=oldLanguage;if(Directory.Exists(folder))Directory.Delete(folder,true);}
   }
   internal static void Toolbar(){
    string oldLanguage=UiText.Language;
@@ -135,7 +135,7 @@ namespace BelreTo {
      var config=new AppConfig{Language=language,HubEnabled=false,LanViewerEnabled=false,TelemetryPath=Path.Combine(root,"missing")};
      int choices=0,lanChanges=0;Form owner=null;
      using(var client=new HubSourceClient(config))
-     using(var dialog=new HubSettingsDialog(config,client,false,"",null,false,"",_=>{lanChanges++;return _?"http://192.168.50.20:8755/?token=fixture":"";},true,selectedOwner=>{choices++;owner=selectedOwner;config.TelemetryPath=root;})){
+     using(var dialog=new HubSettingsDialog(config,client,false,"",null,false,"",enabled=>{lanChanges++;return enabled?"http://192.168.50.20:8755/?token=fixture":"";},true,selectedOwner=>{choices++;owner=selectedOwner;config.TelemetryPath=root;})){
       var content=(System.Windows.Forms.TableLayoutPanel)dialog.Controls.Find("ConnectionsContent",true)[0];
       Assert(content.GetControlFromPosition(0,2).Name=="GameConnectionCard" && TextContains(content.GetControlFromPosition(0,3),UiText.Get("localNetwork")) && TextContains(content.GetControlFromPosition(0,4),"WelriNex Hub"),"Kartenfolge falsch");
       var chip=(WfStatusChip)dialog.Controls.Find("GameStatusChip",true)[0];Assert(!chip.Active && chip.Text==UiText.Get("gameFolderMissing"),"Ungültiger Ordner ist bereit");

@@ -129,10 +129,10 @@ namespace BelreTo
                 _topics[i].Bounds = new Rectangle(pad, _navigation.AutoScrollPosition.Y + pad + i * (height + 8), width, height);
             }
             _navigation.AutoScrollMinSize = new Size(0, pad * 2 + _topics.Length * (height + 8));
-            int button = (int)(36 * scale);
-            int outer = (int)(120 * scale);
-            _close.Bounds = new Rectangle(ClientSize.Width - pad - outer, pad, outer, button);
-            _website.Bounds = new Rectangle(pad, pad, (int)(185 * scale), button);
+            int buttonHeight = (int)(36 * scale);
+            int closeWidth = (int)(120 * scale);
+            _close.Bounds = new Rectangle(ClientSize.Width - pad - closeWidth, pad, closeWidth, buttonHeight);
+            _website.Bounds = new Rectangle(pad, pad, (int)(185 * scale), buttonHeight);
         }
     }
 

@@ -22,10 +22,10 @@ namespace BelreTo {
   public bool enabled;public long timestamp;public List<HelperVehicle> vehicles=new List<HelperVehicle>();
   internal static bool Own(TelemetrySnapshot s,HelperVehicle h){ return s.SourceMode=="dedicated" || (s.LocalPlayer!=null && s.LocalPlayer.FarmId>0 && h.farmId==s.LocalPlayer.FarmId); }
   internal static void AppendJson(StringBuilder json,TelemetrySnapshot snapshot) {
-   var a=snapshot.Helpers;
+   var monitor=snapshot.Helpers;
    json.Append(",\"helperMonitor\":").Append(new JavaScriptSerializer().Serialize(new {
-    supported=snapshot.HelperMonitorSupported,enabled=a!=null && a.enabled,stale=a==null || Math.Abs(snapshot.Timestamp-a.timestamp)>5000,revision=a==null?0:a.timestamp,
-    helpers=a==null?new HelperVehicle[0]:a.vehicles.Where(h=>Own(snapshot,h)).ToArray()}));
+    supported=snapshot.HelperMonitorSupported,enabled=monitor!=null && monitor.enabled,stale=monitor==null || Math.Abs(snapshot.Timestamp-monitor.timestamp)>5000,revision=monitor==null?0:monitor.timestamp,
+    helpers=monitor==null?new HelperVehicle[0]:monitor.vehicles.Where(h=>Own(snapshot,h)).ToArray()}));
   }
   internal static HelperMonitorData Parse(XElement root,TelemetrySnapshot snapshot) {
    if(root==null||root.Name!="helpers"||(string)root.Attribute("schemaVersion")!="1"||(string)root.Attribute("complete")!="true"||(string)root.Attribute("sessionId")!=snapshot.SessionId||(string)root.Attribute("mapId")!=snapshot.Map.Id) throw new InvalidDataException("Helper session mismatch");

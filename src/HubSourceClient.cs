@@ -696,7 +696,7 @@ namespace BelreTo
                         SendPresentation(socket, first.SessionId, connectionCancel.Token);
                         Send(socket, StateEnvelope("state.snapshot", first, NextSourceSequence(first.SessionId), true), connectionCancel.Token);
                         SetStatus("Online"); AppLog.Write("SELVILOR-Hub-Liveverbindung online · sessionId: " + SafeIdentifier(first.SessionId));
-                        long sent = first.InputSequence;
+                        long sent = first.ChangeSequence;
                         string lastFeatures = first.Features, lastCatalog = first.LayerCatalog;
                         var delivery = Stopwatch.StartNew();
                         while (!token.IsCancellationRequested) {
@@ -706,11 +706,11 @@ namespace BelreTo
                             if (rateDelay > 0) Task.Delay(rateDelay, connectionCancel.Token).GetAwaiter().GetResult();
                             var current = Capture(); if (current == null || current.SessionId != first.SessionId) return;
                             SendPresentation(socket, current.SessionId, connectionCancel.Token);
-                            if (current.InputSequence != sent) {
+                            if (current.ChangeSequence != sent) {
                                 bool includeFeatures = !String.Equals(lastFeatures, current.Features, StringComparison.Ordinal) || !String.Equals(lastCatalog, current.LayerCatalog, StringComparison.Ordinal);
                                 delivery.Restart();
                                 Send(socket, StateEnvelope("state.update", current, NextSourceSequence(current.SessionId), includeFeatures), connectionCancel.Token);
-                                sent = current.InputSequence; lastFeatures = current.Features; lastCatalog = current.LayerCatalog;
+                                sent = current.ChangeSequence; lastFeatures = current.Features; lastCatalog = current.LayerCatalog;
                             }
                         }
                     } catch { if (receiver.IsCompleted && !token.IsCancellationRequested) receiver.GetAwaiter().GetResult(); throw; }
@@ -754,7 +754,7 @@ namespace BelreTo
                 return new SnapshotData { SessionId = _sessionId, MapId = _mapId, MapName = _mapName,
                     State = _stateJson,
                     Features = _featuresJson, Overview = image, OverviewRevision = image == null ? "" : Revision(image),
-                    InputSequence = _changeSequence, PlayerCount = _playerCount,
+                    ChangeSequence = _changeSequence, PlayerCount = _playerCount,
                     LayerCatalog = _layerCatalog };
             }
         }
@@ -1122,7 +1122,7 @@ namespace BelreTo
         private sealed class SnapshotData {
             public string SessionId, MapId, MapName, State, Features, OverviewRevision, LayerCatalog;
             public byte[] Overview;
-            public long InputSequence;
+            public long ChangeSequence;
             public int PlayerCount;
         }
         private sealed class LayerUpload {

@@ -170,9 +170,9 @@ namespace BelreTo
 
         private static FieldSnapshot Fields(TelemetrySnapshot snapshot)
         {
-            var snapshot2=new FieldSnapshot{MapId=snapshot.Map.Id,SessionId=snapshot.SessionId,Revision=4};
-            snapshot2.Fields.Add(new FieldShape{Id=82,Number="G 82",Label=new PointF(.2f,.3f),Color=Color.FromArgb(40,180,90),Points=new[]{new PointF(.1f,.2f),new PointF(.3f,.2f),new PointF(.3f,.4f),new PointF(.1f,.4f)},FruitType="Mais",GrowthState="dead",MissionType="Ernten"});
-            return snapshot2;
+            var fields=new FieldSnapshot{MapId=snapshot.Map.Id,SessionId=snapshot.SessionId,Revision=4};
+            fields.Fields.Add(new FieldShape{Id=82,Number="G 82",Label=new PointF(.2f,.3f),Color=Color.FromArgb(40,180,90),Points=new[]{new PointF(.1f,.2f),new PointF(.3f,.2f),new PointF(.3f,.4f),new PointF(.1f,.4f)},FruitType="Mais",GrowthState="dead",MissionType="Ernten"});
+            return fields;
         }
 
         private static PoiSnapshot Pois(TelemetrySnapshot snapshot)

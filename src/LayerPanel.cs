@@ -859,7 +859,7 @@ namespace BelreTo {
             _aStamp = pollResult.AStamp; _bStamp = pollResult.BStamp; _nativeAStamp = pollResult.NativeAStamp; _nativeBStamp = pollResult.NativeBStamp;
             if (_selected == pollResult.Raster.LayerId || (oldRaster != null && _canvas.ActiveLayer == oldRaster)) _canvas.ActiveLayer = pollResult.Raster;
             if (oldRaster != null) oldRaster.Dispose();
-            double endToEndMilliseconds = _requestStartedUtc == DateTime.MinValue ? 0 : (DateTime.UtcNow - _requestStartedUtc).TotalSeconds;
+            double endToEndSeconds = _requestStartedUtc == DateTime.MinValue ? 0 : (DateTime.UtcNow - _requestStartedUtc).TotalSeconds;
             _awaitingRaster = false;
             // Browser- und Hover-Anfragen setzen die Aktivitätsuhr der ausgewählten Ebene nicht zurück.
             if (!browserRequest) { _acceptedActivityRevision = Math.Max(_acceptedActivityRevision, _requestActivityRevision); _lastRasterAcceptedUtc = DateTime.UtcNow; ScheduleActivityRefresh(); }
@@ -870,7 +870,7 @@ namespace BelreTo {
             MarkBrowserLayerChanged(pollResult.Raster);
             if (_hoverRequestActive) EmitGrowthSamples(pollResult.Raster); else EmitBrowserLayer(pollResult.Raster);
             appliedTimer.Stop();
-            if (AppLog.PerformanceEnabled) AppLog.WritePerformance(string.Format(LayerFiles.Invariant, "layer={0} resolution={1} request={2} endToEndMs={3:F1} readMs={4} swapMs={5} nativeExportMs={6:F3} nativeDecodeMs={7:F3}", pollResult.Raster.LayerId, pollResult.Raster.Width, _request, endToEndMilliseconds * 1000.0, pollResult.RasterReadMilliseconds, appliedTimer.ElapsedMilliseconds, pollResult.Raster.NativeExportMilliseconds, pollResult.Raster.NativeDecodeMilliseconds));
+            if (AppLog.PerformanceEnabled) AppLog.WritePerformance(string.Format(LayerFiles.Invariant, "layer={0} resolution={1} request={2} endToEndMs={3:F1} readMs={4} swapMs={5} nativeExportMs={6:F3} nativeDecodeMs={7:F3}", pollResult.Raster.LayerId, pollResult.Raster.Width, _request, endToEndSeconds * 1000.0, pollResult.RasterReadMilliseconds, appliedTimer.ElapsedMilliseconds, pollResult.Raster.NativeExportMilliseconds, pollResult.Raster.NativeDecodeMilliseconds));
             if (browserRequest) { _browserRequestActive = false; ContinueAfterBrowserRequest(pollResult.Raster.LayerId); return; }
             TryStartNextBrowserRequest();
           }

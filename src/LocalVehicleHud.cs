@@ -116,8 +116,8 @@ namespace BelreTo
                 if (!fill.tonnesPerLiter.HasValue) return fill.level <= 0 ? name + ": 0 (0 %)" : name + ": — " + unit + " (" + UiText.Get("hudMassMissing") + ")";
                 factor = fill.tonnesPerLiter.Value * (unit == "kg" ? 1000 : 1);
             }
-            double converted = fill.capacity > 0 ? Math.Floor(fill.level * 100 / fill.capacity) : 0;
-            return name + ": " + (fill.level * factor).ToString(unit == "L" || unit == "kg" ? "N0" : "N2") + " / " + (fill.capacity * factor).ToString(unit == "L" || unit == "kg" ? "N0" : "N2") + " " + unit + " (" + converted.ToString("0") + " %)" + (fill.maxReached ? " · Max." : "") + (fill.info == null ? "" : " · " + fill.info);
+            double percent = fill.capacity > 0 ? Math.Floor(fill.level * 100 / fill.capacity) : 0;
+            return name + ": " + (fill.level * factor).ToString(unit == "L" || unit == "kg" ? "N0" : "N2") + " / " + (fill.capacity * factor).ToString(unit == "L" || unit == "kg" ? "N0" : "N2") + " " + unit + " (" + percent.ToString("0") + " %)" + (fill.maxReached ? " · Max." : "") + (fill.info == null ? "" : " · " + fill.info);
         }
 
         public static List<string> Lines(LocalVehicleHudData data, string unit)

@@ -201,7 +201,7 @@ namespace BelreTo
 
         public void SetRenderState(RenderState state)
         {
-            bool identity = _state == null || _state.Snapshot == null || state == null ||
+            bool identityChanged = _state == null || _state.Snapshot == null || state == null ||
                 state.Snapshot == null ||
                 _state.Snapshot.SessionId != state.Snapshot.SessionId ||
                 _state.Snapshot.IsMultiplayer != state.Snapshot.IsMultiplayer ||
@@ -211,13 +211,13 @@ namespace BelreTo
             if (!ReferenceEquals(snapshot, _farmAppearanceSnapshot))
             {
                 var signature = BrowserProtocol.FarmAppearanceSignature(snapshot);
-                identity |= signature != _farmAppearanceSignature;
+                identityChanged |= signature != _farmAppearanceSignature;
                 _farmAppearanceSignature = signature;
                 _farmAppearanceSnapshot = snapshot;
             }
             _state = state;
             RefreshLocalHud();
-            if (identity) _staticFrameDirty = true;
+            if (identityChanged) _staticFrameDirty = true;
             Invalidate();
         }
 
@@ -278,9 +278,9 @@ namespace BelreTo
             if (Math.Abs(newZoom - oldZoom) < 0.0001) return;
 
             _zoom = newZoom;
-            RectangleF originBase = GetCenteredImageRectangle();
-            _panX = anchorPoint.X - (relativeX * originBase.Width) - originBase.Left;
-            _panY = anchorPoint.Y - (relativeY * originBase.Height) - originBase.Top;
+            RectangleF centered = GetCenteredImageRectangle();
+            _panX = anchorPoint.X - (relativeX * centered.Width) - centered.Left;
+            _panY = anchorPoint.Y - (relativeY * centered.Height) - centered.Top;
             ClampPan();
             _baseFrameDirty = true;
             _staticFrameDirty = true;

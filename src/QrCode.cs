@@ -29,8 +29,8 @@ namespace BelreTo
             DrawFormatBits(modules,function,0);
 
             const int quietZone=4;
-            int image=(Size+quietZone*2)*scale;
-            Bitmap bitmap=new Bitmap(image,image,PixelFormat.Format24bppRgb);
+            int imageSize=(Size+quietZone*2)*scale;
+            Bitmap bitmap=new Bitmap(imageSize,imageSize,PixelFormat.Format24bppRgb);
             using(Graphics g=Graphics.FromImage(bitmap))
             {
                 g.Clear(Color.White);
@@ -187,9 +187,9 @@ namespace BelreTo
                 for(int vertical=0;vertical<Size;vertical++)
                 {
                     int y=(((right+1)&2)==0)?Size-1-vertical:vertical;
-                    for(int sideEffect=0;sideEffect<2;sideEffect++)
+                    for(int column=0;column<2;column++)
                     {
-                        int x=right-sideEffect;
+                        int x=right-column;
                         if(function[x,y])continue;
                         if(bit<data.Length*8)
                         {

@@ -643,9 +643,9 @@ namespace BelreTo
 
         private static void TestSyntheticZip(string temporary)
         {
-            string manager = Path.Combine(temporary, "mods");
-            Directory.CreateDirectory(manager);
-            string zip = Path.Combine(manager, "TestMap.zip");
+            string mods = Path.Combine(temporary, "mods");
+            Directory.CreateDirectory(mods);
+            string zip = Path.Combine(mods, "TestMap.zip");
             using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
                 ZipArchiveEntry entry = archive.CreateEntry("maps/overview.dds");
@@ -655,7 +655,7 @@ namespace BelreTo
                     stream.Write(data, 0, data.Length);
                 }
             }
-            string virtualPath = Path.Combine(manager, "TestMap", "maps", "overview.png");
+            string virtualPath = Path.Combine(mods, "TestMap", "maps", "overview.png");
             using (LoadedMapImage image = MapImageLoader.Load(virtualPath))
             {
                 Assert(image.Bitmap.Width == 4, "ZIP-Bild nicht geladen");

@@ -26,9 +26,9 @@ namespace BelreTo {
    string ending = Encoding.UTF8.GetString(bytes,Math.Max(0,bytes.Length-128),Math.Min(128,bytes.Length)).TrimEnd();
    if(!ending.EndsWith("</"+root+">",StringComparison.Ordinal)) {
     if(!ending.EndsWith("/>",StringComparison.Ordinal))return null;
-    string declaration = Encoding.UTF8.GetString(bytes).TrimEnd();
-    int start = declaration.IndexOf("<"+root,StringComparison.Ordinal);
-    if(start < 0 || declaration.IndexOf('>',start) != declaration.Length-1)return null;
+    string text = Encoding.UTF8.GetString(bytes).TrimEnd();
+    int start = text.IndexOf("<"+root,StringComparison.Ordinal);
+    if(start < 0 || text.IndexOf('>',start) != text.Length-1)return null;
    }
    return bytes;
   }
