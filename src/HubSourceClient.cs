@@ -904,7 +904,7 @@ namespace BelreTo
             request.ContentLength = png.Length;
             request.AllowWriteStreamBuffering = false;
             request.Timeout = (int)Math.Min(Int32.MaxValue,
-                30000L + (long)Math.Ceiling(png.Length * 2000.0d / 60000d));
+                30000L + (long)Math.Ceiling(png.Length * 2000.0d / HubUploadLimiter.BytesPerSecond));
             request.ReadWriteTimeout = 30000;
             request.Headers["Authorization"] = "Bearer " + credential;
             using (token.Register(request.Abort))

@@ -24,7 +24,7 @@ namespace BelreTo {
             XAttribute a = e.Attribute(name); if (a == null || String.IsNullOrWhiteSpace(a.Value)) throw new InvalidDataException("Attribut fehlt: " + name); return a.Value; }
         internal static string OptionalText(XElement e, string name) { XAttribute a = e.Attribute(name); return a == null ? "" : a.Value; }
         internal static long Long(string s) { long v; if (!Int64.TryParse(s, NumberStyles.None, Invariant, out v) || v < 0 || v > 9007199254740991L) throw new InvalidDataException("Ungültige Sequenz"); return v; }
-        internal static int Int(string s) { long v = Long(s); if (v > 2147483647L) throw new InvalidDataException("Wert zu groß"); return (int)v; }
+        internal static int Int(string s) { long v = Long(s); if (v > Int32.MaxValue) throw new InvalidDataException("Wert zu groß"); return (int)v; }
         internal static float Unit(string s) { float v; if (!Single.TryParse(s, NumberStyles.Float, Invariant, out v) || Single.IsNaN(v) || Single.IsInfinity(v) || v < 0f || v > 1f) throw new InvalidDataException("Ungültiger normierter Wert"); return v; }
         private static int ColorByte(float v, bool linear) { double c = linear ? (v <= .0031308 ? v * 12.92 : 1.055 * Math.Pow(v, 1 / 2.4) - .055) : v; return Math.Max(0, Math.Min(255, (int)Math.Round(c * 255))); }
         internal static Color ColorValue(string text) {

@@ -66,9 +66,9 @@ namespace BelreTo {
                 g.ScaleTransform(Width / (float)DesignWidth, Height / (float)_designHeight);
                 Color bg = Color.FromArgb((int)(255 * (_config == null ? 0.65 : Math.Max(0, Math.Min(1, _config.VehicleHudOpacity)))), Color.Black);
                 int y = 0;
-                foreach (LocalFill f in _fills) { using (SolidBrush bgBrush = new SolidBrush(bg)) FillRounded(g, bgBrush, new RectangleF(0, y, 325, 24), 8); DrawText(g, LocalVehicleHud.FillName(f), 8, y + 1, 112, 18, 11, Color.White, true); DrawText(g, LocalVehicleHud.FillAmount(f, _unit), 123, y + 1, 194, 18, 11, Color.White, false); Bar(g, 8, y + 20, 309, 3, f.capacity > 0 ? Clamp(f.level / f.capacity) : 0, AppTheme.Accent); y += 26; }
+                foreach (LocalFill f in _fills) { using (SolidBrush bgBrush = new SolidBrush(bg)) FillRounded(g, bgBrush, new RectangleF(0, y, DesignWidth, 24), 8); DrawText(g, LocalVehicleHud.FillName(f), 8, y + 1, 112, 18, 11, Color.White, true); DrawText(g, LocalVehicleHud.FillAmount(f, _unit), 123, y + 1, 194, 18, 11, Color.White, false); Bar(g, 8, y + 20, 309, 3, f.capacity > 0 ? Clamp(f.level / f.capacity) : 0, AppTheme.Accent); y += 26; }
                 if (_data.values.ContainsKey("speed")) { DrawInstrument(g, y, bg); y += 232; }
-                if (_data.schema.Count > 0) { using (SolidBrush schemaBrush = new SolidBrush(bg)) FillRounded(g, schemaBrush, new RectangleF(0, y, 325, 32), 10); VehicleSchemaIcons.Draw(g, _data.schema, y); }
+                if (_data.schema.Count > 0) { using (SolidBrush schemaBrush = new SolidBrush(bg)) FillRounded(g, schemaBrush, new RectangleF(0, y, DesignWidth, 32), 10); VehicleSchemaIcons.Draw(g, _data.schema, y); }
             } finally { g.Restore(restore); }
         }
         private void DrawInstrument(Graphics g, int y, Color bg) {

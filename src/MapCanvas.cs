@@ -471,8 +471,7 @@ namespace BelreTo
                 foreach (LocalGpsLine line in _state.Snapshot.LocalGps)
                 using (Pen linePen = new Pen(ColorTranslator.FromHtml(line.color), line.role == "selected" ? 3f : 2f))
                 {
-                    List<double[]> linePoints = line.points;
-                    PointF[] converted = linePoints.ConvertAll(delegate(double[] p) {
+                    PointF[] converted = line.points.ConvertAll(delegate(double[] p) {
                         return new PointF(imageRect.X + (float)p[0] * imageRect.Width,
                             imageRect.Y + (float)p[1] * imageRect.Height);
                     }).ToArray();
@@ -653,9 +652,9 @@ namespace BelreTo
                 if (d <= bestDistance) { bestDistance = d; best = text; }
             };
             if (Pois != null) foreach (PoiData p in Pois.Points)
-                if ((ShowPois || p.Category == "FARMLAND") && IsPoiVisible(p) && (p.Category != "FARMLAND" || IsRelevantNumber(p.OwnerFarmId, MissionFarmForFarmland(p.Id)))) consider.Invoke((double)p.Position.X, (double)p.Position.Y, p.Name + PoiFarmText(p.OwnerFarmId));
+                if ((ShowPois || p.Category == "FARMLAND") && IsPoiVisible(p) && (p.Category != "FARMLAND" || IsRelevantNumber(p.OwnerFarmId, MissionFarmForFarmland(p.Id)))) consider.Invoke(p.Position.X, p.Position.Y, p.Name + PoiFarmText(p.OwnerFarmId));
             if (ShowBales && Bales != null) foreach (BaleData b in Bales.Bales)
-                if (IsBaleVisible(b)) consider.Invoke((double)b.Position.X, (double)b.Position.Y, BaleHover(b));
+                if (IsBaleVisible(b)) consider.Invoke(b.Position.X, b.Position.Y, BaleHover(b));
             if (_state != null)
             {
                 if (ShowVehicles && _state.Vehicles != null) foreach (MarkerData m in _state.Vehicles)
@@ -781,7 +780,7 @@ namespace BelreTo
         }
 
         /// <summary>
-        /// Prüft the aktuelle Pixelposition to a Marker, ohne
+        /// Ermittelt die aktuelle Pixelposition eines Markers, ohne
         /// Datenänderungen oder Ziehbewegungen auszulösen.
         /// </summary>
         internal bool TryGetMarkerPixel(MarkerData marker, out PointF pixel)

@@ -295,8 +295,7 @@ namespace BelreTo
             {
                 Assert(cropped.Width == 90 && cropped.Height == 90,
                     "Spiel-Screenshot wurde nicht auf den quadratischen PDA-Bereich zugeschnitten");
-                Color center = cropped.GetPixel(0, 45);
-                Assert(center.G > 200 && cropped.GetPixel(89, 45).G > 200,
+                Assert(cropped.GetPixel(0, 45).G > 200 && cropped.GetPixel(89, 45).G > 200,
                     "PDA-Zuschnitt enthält seitliche Bildschirmbereiche");
             }
         }

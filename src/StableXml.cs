@@ -9,8 +9,7 @@ namespace BelreTo {
   internal static byte[] ReadBytes(string path,int limit,string root) {
    var info = new FileInfo(path);
    if(!info.Exists || info.Length <= 0 || info.Length > limit)return null;
-   DateTime timestampBefore = info.LastWriteTimeUtc;
-   long timeBefore = timestampBefore.Ticks,lengthBefore = info.Length;
+   long timeBefore = info.LastWriteTimeUtc.Ticks,lengthBefore = info.Length;
    var bytes = new byte[(int)lengthBefore];
    using(var stream = new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete)) {
     int offset = 0;
