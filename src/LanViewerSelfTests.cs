@@ -8,16 +8,6 @@ using System.Threading;
 
 namespace BelreTo
 {
-    internal sealed class BrowserLayerInfo
-    {
-        public string Id, Title, Group;
-        public int Order;
-        public LayerDefinition Definition;
-        public bool Available;
-        public long Revision;
-        public RectangleF Bounds;
-    }
-
     internal static class LanViewerSelfTests
     {
         private static void Assert(bool value, string message) { if (!value) throw new InvalidOperationException(message); }

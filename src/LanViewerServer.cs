@@ -15,6 +15,16 @@ using System.Globalization;
 
 namespace BelreTo
 {
+    internal sealed class BrowserLayerInfo
+    {
+        public string Id, Title, Group;
+        public int Order;
+        public LayerDefinition Definition;
+        public bool Available;
+        public long Revision;
+        public RectangleF Bounds;
+    }
+
     internal sealed class LanViewerServer : IDisposable
     {
         private const int MaxClients = 16;
