@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
-using System.Text;
-using System.Windows.Forms;
 using System.Xml.Serialization;
 
 namespace BelreTo

@@ -1,9 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Net.WebSockets;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Security.Cryptography;
 
 namespace BelreTo
 {

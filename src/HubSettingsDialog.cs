@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace BelreTo

@@ -1,14 +1,9 @@
 using System;
-using System.Net.Sockets;
 using System.Text;
-using System.Windows.Forms;
 using System.Xml.Linq;
-using System.Xml.XPath;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.IO.Compression;
 using System.Web.Script.Serialization;
 
 namespace BelreTo

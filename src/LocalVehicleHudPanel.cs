@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Reflection;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml.Linq;
 

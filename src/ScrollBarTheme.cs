@@ -1,12 +1,7 @@
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Xml.Linq;
-using System.Security.Cryptography.X509Certificates;
-using System.IO.Compression;
 using System.Runtime.CompilerServices;
 
 namespace BelreTo

@@ -1,11 +1,6 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.IO.Compression;
-using System.Net.Security;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Linq;
 
 namespace BelreTo
 {
