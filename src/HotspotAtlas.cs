@@ -84,6 +84,8 @@ namespace BelreTo {
     internal sealed class HotspotAtlas : IDisposable {
         readonly Bitmap _bitmap;
         readonly Dictionary<string, Rectangle> _slices;
+        // Mono's libgdiplus applies a colour matrix to the whole image handed to DrawImage, so each slice is cut once and drawn alone.
+        readonly Dictionary<string, Bitmap> _cutSlices = new Dictionary<string, Bitmap>(StringComparer.Ordinal);
 
         HotspotAtlas(Bitmap bitmap, Dictionary<string, Rectangle> slices) { _bitmap = bitmap; _slices = slices; }
 
@@ -131,12 +133,13 @@ namespace BelreTo {
                         new[] { 0F, 0F, 0F, a, 0F }, new[] { 0F, 0F, 0F, 0F, 1F }
                     });
                     attributes.SetColorMatrix(matrix);
-                    graphics.DrawImage(_bitmap, Rectangle.Round(dest), source.X, source.Y, source.Width, source.Height, GraphicsUnit.Pixel, attributes);
+                    Bitmap slice; if (!_cutSlices.TryGetValue(name, out slice)) _cutSlices.Add(name, slice = _bitmap.Clone(source, _bitmap.PixelFormat));
+                    graphics.DrawImage(slice, Rectangle.Round(dest), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel, attributes);
                 }
             } finally { graphics.Restore(state); }
             return true;
         }
-        public void Dispose() { _bitmap.Dispose(); }
+        public void Dispose() { foreach (Bitmap slice in _cutSlices.Values) slice.Dispose(); _bitmap.Dispose(); }
     }
 
     internal static class HubConfigSelfTests {
